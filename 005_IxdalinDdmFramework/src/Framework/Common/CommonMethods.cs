@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.IO;
+using System.Resources;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using Ixdalin.Ddm.LocalizedResources;
+using Ixdalin.Ddm.Logger;
+
+namespace Ixdalin.Ddm.Framework.Common
+{
+    /// <summary>
+    /// State and helpers shared by the DDM programs.
+    /// </summary>
+    public static class CommonMethods
+    {
+        /// <summary>
+        /// The texts read by ReadResourceFile, by key.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, string> LocalizedTexts = new ConcurrentDictionary<string, string>();
+
+        static CommonMethods()
+        {
+            DdmDelegates = new DdmDelegates();
+            // Guards the history and settings files across the user's programs and the service.
+            FileMutex = new Mutex(false, @"Global\IxdalinDdmFileMutex");
+        }
+
+        public static DdmSettings Settings { get; private set; }
+
+        public static DdmDelegates DdmDelegates { get; private set; }
+
+        public static Mutex FileMutex { get; private set; }
+
+        public static string[] CommandLineArgs { get; set; }
+
+        public static string ApplicationLanguage { get; set; }
+
+        /// <summary>
+        /// The IKey of the selected contract.
+        /// </summary>
+        public static string ContractIkey { get; set; }
+
+        public static int SmartiKey { get; set; }
+
+        public static bool IsNetworkInstallation { get; set; }
+
+        public static Task ServicePollingTask { get; set; }
+
+        /// <summary>
+        /// Creates the settings once; a later call keeps them.
+        /// </summary>
+        public static void Initialize()
+        {
+            if (Settings == null)
+            {
+                Settings = new DdmSettings();
+            }
+        }
+
+        /// <summary>
+        /// Takes the command line of a program and logs it.
+        /// </summary>
+        public static void ReadArguments(string[] args, string caller)
+        {
+            CommandLineArgs = args;
+            for (int i = 0; i < args.Length; i++)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("{0} argument {1} - {2}", caller, i, args[i]), LogLevelStates.Debug);
+            }
+        }
+
+        /// <summary>
+        /// Reads the texts of one resource for a culture: the neutral texts, overlaid by those of
+        /// the parent cultures and of the culture itself.
+        /// </summary>
+        public static void ReadResourceFile(CultureInfo culture, string resourceName)
+        {
+            var resourceManager = new ResourceManager("Ixdalin.Ddm.LocalizedResources." + resourceName, typeof(ApplicationText).Assembly);
+            var cultures = new System.Collections.Generic.Stack<CultureInfo>();
+            for (var current = culture; !current.Equals(CultureInfo.InvariantCulture); current = current.Parent)
+            {
+                cultures.Push(current);
+            }
+
+            cultures.Push(CultureInfo.InvariantCulture);
+            foreach (var current in cultures)
+            {
+                ResourceSet resourceSet = resourceManager.GetResourceSet(current, true, false);
+                if (resourceSet == null)
+                {
+                    continue;
+                }
+
+                foreach (System.Collections.DictionaryEntry entry in resourceSet)
+                {
+                    LocalizedTexts[(string)entry.Key] = entry.Value as string;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The text read for the key, or the default text when there is none.
+        /// </summary>
+        public static string GetLocalizedText(string key, string defaultText)
+        {
+            string text;
+            return LocalizedTexts.TryGetValue(key, out text) && !string.IsNullOrEmpty(text) ? text : defaultText;
+        }
+
+        /// <summary>
+        /// A key as a plain hex number: no "0x", no leading zeros, upper case.
+        /// </summary>
+        public static string GetHexValue(string value)
+        {
+            string hex = (value ?? string.Empty).Trim();
+            if (hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+            {
+                hex = hex.Substring(2);
+            }
+
+            return hex.TrimStart('0').ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// Reads an XML file; null when it is missing or can't be read.
+        /// </summary>
+        public static T Deserialize<T>(string filePath)
+        {
+            if (!File.Exists(filePath))
+            {
+                return default(T);
+            }
+
+            WaitFileMutex();
+            try
+            {
+                using (var stream = File.OpenRead(filePath))
+                {
+                    return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("Reading {0} failed - {1}", filePath, ex.Message), LogLevelStates.Error);
+                return default(T);
+            }
+            finally
+            {
+                FileMutex.ReleaseMutex();
+            }
+        }
+
+        /// <summary>
+        /// Writes an XML file through a temporary file, so a reader never sees half of it.
+        /// </summary>
+        public static void SaveHistory<T>(string filePath, T data)
+        {
+            WaitFileMutex();
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                string temporaryFile = filePath + ".tmp";
+                using (var stream = File.Create(temporaryFile))
+                {
+                    new XmlSerializer(typeof(T)).Serialize(stream, data);
+                }
+
+                File.Copy(temporaryFile, filePath, true);
+                File.Delete(temporaryFile);
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("Writing {0} failed - {1}", filePath, ex.Message), LogLevelStates.Error);
+            }
+            finally
+            {
+                FileMutex.ReleaseMutex();
+            }
+        }
+
+        /// <summary>
+        /// Deletes the temporary files that BITS leaves in a release folder.
+        /// </summary>
+        public static void RemoveTemporaryFiles(string folder)
+        {
+            if (Directory.Exists(folder))
+            {
+                foreach (string file in Directory.GetFiles(folder, "BIT*.tmp"))
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+
+        private static void WaitFileMutex()
+        {
+            try
+            {
+                FileMutex.WaitOne();
+            }
+            catch (AbandonedMutexException)
+            {
+                // The mutex is owned now; its last owner ended without releasing it.
+            }
+        }
+    }
+}
