@@ -12,6 +12,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Linq;
 using ServiceLauncher = Ixdalin.Ddm.Installer.ServiceLauncher;
+using BITSWrapper = Ixdalin.Ddm.Dto.BITSWrapper;
 using System.ServiceProcess;
 
 namespace Ixdalin.Ddm.Service

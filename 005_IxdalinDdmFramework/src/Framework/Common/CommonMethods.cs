@@ -58,6 +58,9 @@ namespace Ixdalin.Ddm.Framework.Common
             {
                 Settings = new DdmSettings();
             }
+
+            DdmServiceController = DdmServiceController ?? FindService("Ixdalin DDM Service");
+            BitsController = BitsController ?? FindService("BITS");
         }
 
         /// <summary>
@@ -204,6 +207,129 @@ namespace Ixdalin.Ddm.Framework.Common
             catch (AbandonedMutexException)
             {
                 // The mutex is owned now; its last owner ended without releasing it.
+            }
+        }
+
+        /// <summary>
+        /// The controller of the DDM service; null when the service is not installed.
+        /// </summary>
+        public static System.ServiceProcess.ServiceController DdmServiceController { get; private set; }
+
+        /// <summary>
+        /// The controller of the BITS service; null when the service is not installed.
+        /// </summary>
+        public static System.ServiceProcess.ServiceController BitsController { get; private set; }
+
+        /// <summary>
+        /// The version of the installed DDM program; 0.0 when it is not installed.
+        /// </summary>
+        public static Version LocalNddmVersion
+        {
+            get
+            {
+                if (Settings == null || !File.Exists(Settings.DdmInstallationPath))
+                {
+                    return new Version(0, 0);
+                }
+
+                var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(Settings.DdmInstallationPath);
+                return new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
+            }
+        }
+
+        /// <summary>
+        /// Makes the service's web requests use the system's proxy with the service account's
+        /// credentials.
+        /// </summary>
+        public static void ConfigureServiceProxy()
+        {
+            System.Net.IWebProxy proxy = System.Net.WebRequest.GetSystemWebProxy();
+            proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+            System.Net.WebRequest.DefaultWebProxy = proxy;
+        }
+
+        /// <summary>
+        /// Deletes InstallerParameter.txt, once the service has read what to install.
+        /// </summary>
+        public static void DeleteInstallerParameterFile()
+        {
+            if (File.Exists(Creator.InstallerParameterCreator.FilePath))
+            {
+                File.Delete(Creator.InstallerParameterCreator.FilePath);
+                LogManager.GetInstance().WriteLog("Deleted " + Creator.InstallerParameterCreator.FilePath, LogLevelStates.Debug);
+            }
+        }
+
+        /// <summary>
+        /// A value of a key below HKEY_LOCAL_MACHINE (32-bit view), or the default when it is missing.
+        /// </summary>
+        public static string GetRegistryKeyValue(string subKey, string valueName, string defaultValue)
+        {
+            try
+            {
+                using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+                using (var key = baseKey.OpenSubKey(subKey))
+                {
+                    object value = key != null ? key.GetValue(valueName) : null;
+                    return value != null ? value.ToString() : defaultValue;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("Reading {0}\\{1} failed - {2}", subKey, valueName, ex.Message), LogLevelStates.Error);
+                return defaultValue;
+            }
+        }
+
+        /// <summary>
+        /// Sets a value of a key below HKEY_LOCAL_MACHINE (32-bit view), creating the key.
+        /// </summary>
+        public static void SetRegistryKeyValue(string subKey, string valueName, string value)
+        {
+            try
+            {
+                using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+                using (var key = baseKey.CreateSubKey(subKey))
+                {
+                    key.SetValue(valueName, value);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("Writing {0}\\{1} failed - {2}", subKey, valueName, ex.Message), LogLevelStates.Error);
+            }
+        }
+
+        /// <summary>
+        /// Whether the file carries a valid Authenticode signature of a trusted publisher.
+        /// </summary>
+        /// <param name="filePath">The file</param>
+        /// <param name="showUi">Whether Windows may ask the user; a service has no desktop to ask on</param>
+        public static bool FileDigitallySigned(string filePath, bool showUi)
+        {
+            try
+            {
+                int result = WinTrust.VerifyFile(filePath, showUi);
+                LogManager.GetInstance().WriteLog(string.Format("Signature of {0} - {1:X}", filePath, result), LogLevelStates.Debug);
+                return result == 0;
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("Signature of {0} not checked - {1}", filePath, ex.Message), LogLevelStates.Error);
+                return false;
+            }
+        }
+
+        private static System.ServiceProcess.ServiceController FindService(string serviceName)
+        {
+            try
+            {
+                return Array.Find(System.ServiceProcess.ServiceController.GetServices(), item => serviceName.Equals(item.ServiceName, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetInstance().WriteLog(string.Format("No service control manager for {0} - {1}", serviceName, ex.Message), LogLevelStates.Debug);
+                return null;
             }
         }
     }
