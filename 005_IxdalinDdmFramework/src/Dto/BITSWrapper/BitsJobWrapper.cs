@@ -40,5 +40,12 @@ namespace Ixdalin.Ddm.Dto.BITSWrapper
         public string FileName { get; set; }
 
         public string Checksum { get; set; }
+
+        /// <summary>
+        /// Where the file is downloaded from.
+        /// </summary>
+        public string Url { get; set; }
+
+        public long Size { get; set; }
     }
 }

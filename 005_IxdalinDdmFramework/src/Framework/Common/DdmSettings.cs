@@ -24,6 +24,7 @@ namespace Ixdalin.Ddm.Framework.Common
             this.DownloadFolderPath = Path.Combine(ProgramDataFolder, "Downloads");
             this.Language = "en";
             this.DdmInstallationPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Ixdalin\DDM\Ixdalin.Ddm.Ui.exe";
+            this.DdmServerUrl = "http://localhost:8085/ddm/";
         }
 
         /// <summary>
@@ -106,5 +107,23 @@ namespace Ixdalin.Ddm.Framework.Common
             LogManager.GetInstance().WriteLog("Writing settings - " + SettingsFilePath, LogLevelStates.Debug);
             CommonMethods.SaveHistory(SettingsFilePath, this);
         }
+
+        /// <summary>
+        /// The base URL of the DDM server.
+        /// </summary>
+        public string DdmServerUrl { get; set; }
+
+        /// <summary>
+        /// Whether the DDM server is reached through the proxy below; otherwise through no proxy.
+        /// </summary>
+        public bool UseProxy { get; set; }
+
+        public string ProxyHost { get; set; }
+
+        public int ProxyPort { get; set; }
+
+        public string ProxyUserName { get; set; }
+
+        public string ProxyPassword { get; set; }
     }
 }

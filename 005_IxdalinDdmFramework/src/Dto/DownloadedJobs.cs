@@ -1,0 +1,36 @@
+using Ixdalin.Ddm.Framework;
+
+namespace Ixdalin.Ddm.Dto
+{
+    /// <summary>
+    /// A product whose downloaded releases are copied to an external drive.
+    /// </summary>
+    public class DownloadedJobs
+    {
+        public string ProductName { get; set; }
+
+        public string ReleaseTag { get; set; }
+    }
+
+    /// <summary>
+    /// The external drive that downloads are copied to.
+    /// </summary>
+    public class CopytoExtDriveLocationDto : BaseModel
+    {
+        private string externalUsbPath;
+
+        public string ExternalUsbPath
+        {
+            get
+            {
+                return this.externalUsbPath;
+            }
+
+            set
+            {
+                this.externalUsbPath = value;
+                this.OnPropertyChanged("ExternalUsbPath");
+            }
+        }
+    }
+}
