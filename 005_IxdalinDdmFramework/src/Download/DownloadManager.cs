@@ -139,6 +139,7 @@ namespace Ixdalin.Ddm.Download
         {
             LogManager.GetInstance().WriteLog(">> Search updates", LogLevelStates.Debug);
             var selected = this.MainModel.Products.Where(item => item.IsSelected).ToList();
+            this.MainModel.History.CustomerNumber = CommonMethods.Settings.CustomerNumber;
             this.MainModel.History.SelectedProducts = selected.Select(item => new ProductInfoHistoryDto { ProductName = item.Name, ProductGuid = item.ProductGuid }).ToList();
             var releases = new List<BitsJobWrapper>();
             foreach (var product in selected)
@@ -238,22 +239,12 @@ namespace Ixdalin.Ddm.Download
         public void CancelDownload(string productName)
         {
             LogManager.GetInstance().WriteLog(">> Cancel download - " + productName, LogLevelStates.Information);
-            List<BitsJob> cancelled;
+            // Under the lock, so a download either ends before or is cancelled (WaitForDownload).
             lock (this.SyncRoot)
             {
-                cancelled = this.ActiveDownloads.Where(item => item.ProductName == productName && this.jobs.ContainsKey(item.JobId)).Select(item => this.jobs[item.JobId]).ToList();
-            }
-
-            foreach (var job in cancelled)
-            {
-                try
+                foreach (var release in this.ActiveDownloads.Where(item => item.ProductName == productName && this.jobs.ContainsKey(item.JobId)))
                 {
-                    job.Cancel();
-                }
-                catch (InvalidOperationException ex)
-                {
-                    // The download ended meanwhile.
-                    LogManager.GetInstance().WriteLog("Cancel download - " + ex.Message, LogLevelStates.Warning);
+                    this.jobs[release.JobId].Cancel();
                 }
             }
 
@@ -293,13 +284,12 @@ namespace Ixdalin.Ddm.Download
         private Tuple<BitsJobWrapper, BitsJob> StartDownload(BitsJobWrapper release, string downloadFolder)
         {
             string folder = Path.Combine(downloadFolder, release.ProductName, release.ReleaseTag);
-            var serverUrl = new Uri(CreateRequest(string.Empty).RequestUri, string.Empty);
             var job = this.bitsManager.CreateJob(release.ProductName + " " + release.ReleaseTag);
-            string cookies = Cookies.GetCookieHeader(serverUrl);
+            string cookies = Cookies?.GetCookieHeader(GetServerUri(string.Empty));
             job.CustomHeaders = string.IsNullOrEmpty(cookies) ? null : "Cookie: " + cookies;
             foreach (var file in release.FileInformation)
             {
-                job.AddFile(new Uri(serverUrl, file.Url).AbsoluteUri, Path.Combine(folder, file.FileName));
+                job.AddFile(GetServerUri(file.Url).AbsoluteUri, Path.Combine(folder, file.FileName));
             }
 
             release.JobId = job.JobId;
@@ -331,12 +321,14 @@ namespace Ixdalin.Ddm.Download
 
             string folder = Path.Combine(release.DownloadDestination, release.ProductName, release.ReleaseTag);
             int state = ReleaseState.Cancelled;
-            try
+            lock (this.SyncRoot)
             {
+                // A job cancelled by CancelDownload is in the state Cancelled here.
+                this.jobs.Remove(job.JobId);
                 if (job.State == BitsJobState.Transferred)
                 {
                     job.Complete();
-                    state = release.FileInformation.All(file => IsChecksumValid(Path.Combine(folder, file.FileName), file.Checksum)) ? ReleaseState.VerificationCompleted : ReleaseState.ChecksumFailed;
+                    state = ReleaseState.Downloading;
                 }
                 else if (job.State == BitsJobState.Error)
                 {
@@ -345,10 +337,10 @@ namespace Ixdalin.Ddm.Download
                     state = ReleaseState.DownloadFailed;
                 }
             }
-            catch (InvalidOperationException ex)
+
+            if (state == ReleaseState.Downloading)
             {
-                // Cancelled meanwhile.
-                LogManager.GetInstance().WriteLog("Download ended - " + ex.Message, LogLevelStates.Warning);
+                state = release.FileInformation.All(file => IsChecksumValid(Path.Combine(folder, file.FileName), file.Checksum)) ? ReleaseState.VerificationCompleted : ReleaseState.ChecksumFailed;
             }
 
             CommonMethods.RemoveTemporaryFiles(folder);
@@ -356,7 +348,6 @@ namespace Ixdalin.Ddm.Download
             lock (this.SyncRoot)
             {
                 release.ReleaseState = state;
-                this.jobs.Remove(job.JobId);
                 this.ActiveDownloads.Remove(release);
                 this.SaveHistory();
             }

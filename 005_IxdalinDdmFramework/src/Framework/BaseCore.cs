@@ -28,12 +28,20 @@ namespace Ixdalin.Ddm.Framework
         /// </summary>
         public static HttpWebRequest CreateRequest(string relativeUrl)
         {
-            string baseUrl = CommonMethods.Settings.DdmServerUrl;
-            var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/"), relativeUrl));
+            var request = (HttpWebRequest)WebRequest.Create(GetServerUri(relativeUrl));
             request.Proxy = GetProxy();
             request.CookieContainer = Cookies ?? (Cookies = new CookieContainer());
             request.Timeout = 30000;
             return request;
+        }
+
+        /// <summary>
+        /// The address of a call or file of the DDM server, relative to the base URL setting.
+        /// </summary>
+        public static Uri GetServerUri(string relativeUrl)
+        {
+            string baseUrl = CommonMethods.Settings.DdmServerUrl;
+            return new Uri(new Uri(baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/"), relativeUrl);
         }
 
         /// <summary>
