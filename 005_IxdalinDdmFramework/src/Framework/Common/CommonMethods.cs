@@ -238,14 +238,14 @@ namespace Ixdalin.Ddm.Framework.Common
         }
 
         /// <summary>
-        /// Makes the service's web requests use the system's proxy with the service account's
-        /// credentials.
+        /// Makes the service's web requests use the proxy of the settings, which it reads first:
+        /// the service may be asked to act before it has read them.
         /// </summary>
         public static void ConfigureServiceProxy()
         {
-            System.Net.IWebProxy proxy = System.Net.WebRequest.GetSystemWebProxy();
-            proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            System.Net.WebRequest.DefaultWebProxy = proxy;
+            Initialize();
+            Settings.ReadSettings();
+            System.Net.WebRequest.DefaultWebProxy = BaseCore.GetProxy();
         }
 
         /// <summary>
