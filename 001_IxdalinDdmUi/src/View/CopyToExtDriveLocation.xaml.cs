@@ -92,5 +92,19 @@ namespace Ixdalin.Ddm.Ui.View
                 ModalDialog.GetInstance().ShowHandlerDialog(new ShowSuccessfulMessage(confirmationViewModel));
             }
         }
+
+        /// <summary>
+        /// Browses for the folder on the external drive.
+        /// </summary>
+        private void btnBrowse_Click(object sender, RoutedEventArgs e)
+        {
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
+            {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    this.copytoExtDriveLocationVM.ExternalUsbPath = dialog.SelectedPath;
+                }
+            }
+        }
     }
 }

@@ -48,6 +48,22 @@ namespace Ixdalin.Ddm.Ui.View
             ModalDialog.GetInstance().ShowHandlerDialog(new DeleteRelease(this.downloadFolderViewModel.MainModel));
             this.downloadFolderViewModel.AssignDriveDetails();
         }
+
+        /// <summary>
+        /// Event to choose another download folder
+        /// </summary>
+        /// <param name="sender">Event sender</param>
+        /// <param name="e">Event arguments</param>
+        private void btndownloadcontent_Click(object sender, RoutedEventArgs e)
+        {
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog { SelectedPath = this.downloadFolderViewModel.DownloadFolderPath })
+            {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    this.downloadFolderViewModel.DownloadFolderPath = dialog.SelectedPath;
+                }
+            }
+        }
         #endregion
     }
 }

@@ -5,11 +5,30 @@ namespace Ixdalin.Ddm.Dto
     /// <summary>
     /// A product whose downloaded releases are copied to an external drive.
     /// </summary>
-    public class DownloadedJobs
+    public class DownloadedJobs : BaseModel
     {
+        private bool isChecked;
+
         public string ProductName { get; set; }
 
         public string ReleaseTag { get; set; }
+
+        /// <summary>
+        /// Whether the user chose the release.
+        /// </summary>
+        public bool IsChecked
+        {
+            get
+            {
+                return this.isChecked;
+            }
+
+            set
+            {
+                this.isChecked = value;
+                this.OnPropertyChanged("IsChecked");
+            }
+        }
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using Ixdalin.Ddm.Framework;
+using Ixdalin.Ddm.Framework.Common;
 
 namespace Ixdalin.Ddm.Dto
 {
@@ -24,6 +25,7 @@ namespace Ixdalin.Ddm.Dto
             this.LoginModel = new LoginDto(this);
             this.InternetConnectionModel = new InternetConnectionDto(this);
             this.products = new ObservableCollection<ProductInfoDto>();
+            this.isAutomaticDownload = CommonMethods.Settings != null && CommonMethods.Settings.IsAutomaticDownload;
         }
 
         /// <summary>

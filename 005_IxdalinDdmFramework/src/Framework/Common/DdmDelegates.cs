@@ -18,5 +18,10 @@ namespace Ixdalin.Ddm.Framework.Common
         public Action DelegateResetAutomaticSearchInterval;
 
         public Action DelegateShowInstallUpdates;
+
+        /// <summary>
+        /// Recomputes the drive figures of the download folder, after releases were deleted.
+        /// </summary>
+        public Action DelegateUpdateDriveDetails;
     }
 }

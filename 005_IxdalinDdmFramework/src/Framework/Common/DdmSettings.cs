@@ -125,5 +125,10 @@ namespace Ixdalin.Ddm.Framework.Common
         public string ProxyUserName { get; set; }
 
         public string ProxyPassword { get; set; }
+
+        /// <summary>
+        /// Whether updates are searched for and downloaded without the user (MainDto.IsAutomaticDownload).
+        /// </summary>
+        public bool IsAutomaticDownload { get; set; }
     }
 }
