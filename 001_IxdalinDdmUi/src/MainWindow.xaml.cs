@@ -549,5 +549,21 @@ namespace Ixdalin.Ddm.Ui
                 this.Activate();
             }));
         }
+
+        private void btnMinimize_Click(object sender, RoutedEventArgs e)
+        {
+            this.WindowState = WindowState.Minimized;
+        }
+
+        private void btnMaximize_Click(object sender, RoutedEventArgs e)
+        {
+            this.WindowState = this.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+            this.btnMaximize.ToolTip = this.WindowState == WindowState.Maximized ? Framework.Common.CommonMethods.GetLocalizedText("btnRestoreTooltip", "Restore") : Framework.Common.CommonMethods.GetLocalizedText("btnMaximizeTooltip", "Maximize");
+        }
+
+        private void btnClose_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
     }
 }

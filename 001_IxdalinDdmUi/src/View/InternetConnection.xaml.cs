@@ -90,5 +90,13 @@ namespace Ixdalin.Ddm.Ui.View
                 e.CancelCommand();
             }
         }
+
+        /// <summary>
+        /// A password box can't be bound, so its text is handed to the proxy settings here.
+        /// </summary>
+        private void txtPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ((InternetConnectionViewModel)DataContext).ProxyPassword = txtPassword.Password;
+        }
     }
 }

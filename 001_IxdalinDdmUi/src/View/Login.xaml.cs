@@ -80,5 +80,13 @@ namespace Ixdalin.Ddm.Ui.View
                 infoMessage.ShowDialog();
             }
         }
+
+        /// <summary>
+        /// A password box can't be bound, so its text is handed to the login model here.
+        /// </summary>
+        private void txtPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            this.loginViewModel.MainModel.LoginModel.Password = this.txtPassword.Password;
+        }
     }
 }

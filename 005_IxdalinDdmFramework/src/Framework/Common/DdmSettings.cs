@@ -25,6 +25,7 @@ namespace Ixdalin.Ddm.Framework.Common
             this.Language = "en";
             this.DdmInstallationPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Ixdalin\DDM\Ixdalin.Ddm.Ui.exe";
             this.DdmServerUrl = "http://localhost:8085/ddm/";
+            this.AutomaticSearchIntervalMinutes = 60;
         }
 
         /// <summary>
@@ -125,5 +126,10 @@ namespace Ixdalin.Ddm.Framework.Common
         public string ProxyUserName { get; set; }
 
         public string ProxyPassword { get; set; }
+
+        /// <summary>
+        /// The minutes between two automatic searches for updates of the DDM program.
+        /// </summary>
+        public double AutomaticSearchIntervalMinutes { get; set; }
     }
 }
