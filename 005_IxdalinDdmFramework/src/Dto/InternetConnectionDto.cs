@@ -35,6 +35,7 @@ namespace Ixdalin.Ddm.Dto
         public bool CheckInternetConnection()
         {
             LogManager.GetInstance().WriteLog(">> Check internet connection", LogLevelStates.Debug);
+            this.OnCompleted?.Invoke(new InformationBarModel { Message = MessageCheckConnection, Type = MessageType.Low, TabName = "InternetConnection" });
             bool success = false;
             try
             {
