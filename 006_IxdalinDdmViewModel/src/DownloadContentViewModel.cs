@@ -87,7 +87,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
 
         /// <summary>
         /// Whether updates are searched for and downloaded without the user; kept in the settings.
-        /// Switching it on starts a search and download.
+        /// Switching it on starts a search and download, and the polling interval anew.
         /// </summary>
         public bool IsAutomaticDownload
         {
@@ -107,6 +107,8 @@ namespace Ixdalin.Ddm.ViewModel.Ui
                 if (value)
                 {
                     _ = DownloadManager.GetInstance().SearchAndDownloadUpdates();
+                    // The next automatic search is one whole interval after this one.
+                    CommonMethods.DdmDelegates.DelegateResetAutomaticSearchInterval?.Invoke();
                 }
             }
         }

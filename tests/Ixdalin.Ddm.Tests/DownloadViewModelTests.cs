@@ -82,14 +82,18 @@ namespace Ixdalin.Ddm.Tests
                 var searched = new ManualResetEventSlim();
                 Action<InformationBarModel> onCompleted = information => searched.Set();
                 DownloadManager.GetInstance().OnCompleted += onCompleted;
+                int intervalResets = 0;
+                CommonMethods.DdmDelegates.DelegateResetAutomaticSearchInterval = () => intervalResets++;
                 try
                 {
                     viewModel.IsAutomaticDownload = true;
                     Assert.True(searched.Wait(10000));
+                    Assert.Equal(1, intervalResets);
                 }
                 finally
                 {
                     DownloadManager.GetInstance().OnCompleted -= onCompleted;
+                    CommonMethods.DdmDelegates.DelegateResetAutomaticSearchInterval = null;
                 }
 
                 Assert.True(this.main.IsAutomaticDownload);
