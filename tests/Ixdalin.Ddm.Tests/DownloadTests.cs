@@ -123,6 +123,20 @@ namespace Ixdalin.Ddm.Tests
         }
 
         [Fact]
+        public void ALoginOnTheLoginTabShowsTheServiceInformationAndFetchesTheContracts()
+        {
+            var shown = new List<bool>();
+            var login = new ViewModel.Ui.LoginViewModel(this.mainModel, new ContractInfo { MainModel = this.mainModel }, System.Threading.CancellationToken.None, shown.Add);
+            this.mainModel.LoginModel.CustomerNumber = "1001";
+            this.mainModel.LoginModel.Password = "secret";
+            login.TestLoginCommand.Execute(null);
+
+            Assert.True(ViewModel.Ui.LoginViewModel.LoginTask.Wait(15000));
+            Assert.Equal(new[] { true }, shown);
+            Assert.Equal(Product, Assert.Single(this.mainModel.Products).Name);
+        }
+
+        [Fact]
         public void TheCustomersProductsAndContractsArriveOncePerLogin()
         {
             this.Login();
