@@ -37,7 +37,6 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             this.CancelCommand = new DelegateCommand(product => this.downloadManager.RequestCancel((string)product));
             this.ReInstallCommand = new DelegateCommand(product => this.MainModel.DelegateUpdateScreen?.Invoke((string)product, this.downloadManager, "ReInstall"));
             this.CopyToUsbCommand = new DelegateCommand(product => this.DelegateCopyToUsb?.Invoke((string)product));
-            this.SearchNowCommand = new DelegateCommand(parameter => this.downloadManager.SearchAndDownloadUpdates());
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -93,11 +92,6 @@ namespace Ixdalin.Ddm.ViewModel.Ui
         /// Copies releases of the product (parameter) to a drive.
         /// </summary>
         public ICommand CopyToUsbCommand { get; private set; }
-
-        /// <summary>
-        /// Searches the new releases and downloads them.
-        /// </summary>
-        public ICommand SearchNowCommand { get; private set; }
 
         public void Dispose()
         {

@@ -96,7 +96,7 @@ namespace Ixdalin.Ddm.Ui.View
         /// </summary>
         private void txtPassword_PasswordChanged(object sender, RoutedEventArgs e)
         {
-            ((InternetConnectionViewModel)DataContext).ProxyPassword = txtPassword.Password;
+            ((InternetConnectionViewModel)this.DataContext).ProxyPassword = this.txtPassword.Password;
         }
     }
 }
