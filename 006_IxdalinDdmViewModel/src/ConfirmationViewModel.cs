@@ -114,7 +114,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             {
                 var release = this.MainModel.History.CompletedDownloads
                     .Where(item => item.ProductName == this.ProductName && item.ReleaseState == ReleaseState.Installed)
-                    .OrderByDescending(item => item.ReleaseTag).FirstOrDefault();
+                    .OrderByDescending(item => new Version(item.ReleaseTag)).FirstOrDefault();
                 if (release == null)
                 {
                     return;

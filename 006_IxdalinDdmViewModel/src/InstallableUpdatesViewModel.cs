@@ -76,7 +76,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
                 this.Products = this.MainModel.History.CompletedDownloads
                     .Where(item => (item.ReleaseState >= ReleaseState.VerificationCompleted && item.ReleaseState < ReleaseState.Installing) || item.ReleaseState == ReleaseState.InstallationFailed)
                     .GroupBy(item => item.ProductName)
-                    .Select(group => group.OrderByDescending(item => item.ReleaseTag).First())
+                    .Select(group => group.OrderByDescending(item => new System.Version(item.ReleaseTag)).First())
                     .ToList();
             }
 

@@ -191,11 +191,11 @@ namespace Ixdalin.Ddm.Tests
         [Fact]
         public void InstallableUpdatesInstallNowWritesTheParameterFileAndLaterOnlyCloses()
         {
-            this.History(Release("P", "1.0", ReleaseState.VerificationCompleted), Release("P", "1.1", ReleaseState.Ready), Release("Q", "3.0", ReleaseState.InstallationFailed), Release("R", "1.0", ReleaseState.Installed), Release("S", "1.0", ReleaseState.ChecksumFailed));
+            this.History(Release("P", "1.0", ReleaseState.VerificationCompleted), Release("P", "1.10", ReleaseState.Ready), Release("P", "1.9", ReleaseState.Ready), Release("Q", "3.0", ReleaseState.InstallationFailed), Release("R", "1.0", ReleaseState.Installed), Release("S", "1.0", ReleaseState.ChecksumFailed));
             CommonMethods.ContractIkey = "IKEY";
             var viewModel = this.Dialog(new InstallableUpdatesViewModel(this.main));
             viewModel.GetProductList();
-            Assert.Equal(new[] { "P 1.1", "Q 3.0" }, viewModel.Products.Select(item => item.ProductName + " " + item.ReleaseTag));
+            Assert.Equal(new[] { "P 1.10", "Q 3.0" }, viewModel.Products.Select(item => item.ProductName + " " + item.ReleaseTag));
 
             viewModel.DontShowOnStart = true;
             Assert.True(CommonMethods.Deserialize<DdmSettings>(DdmSettings.SettingsFilePath).DontShowInstallOnStart);
