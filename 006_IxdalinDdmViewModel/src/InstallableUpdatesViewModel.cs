@@ -74,7 +74,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             lock (DownloadManager.GetInstance().SyncRoot)
             {
                 this.Products = this.MainModel.History.CompletedDownloads
-                    .Where(item => (item.ReleaseState >= ReleaseState.VerificationCompleted && item.ReleaseState < ReleaseState.Installing) || item.ReleaseState == ReleaseState.InstallationFailed)
+                    .Where(DownloadManager.IsInstallable)
                     .GroupBy(item => item.ProductName)
                     .Select(group => group.OrderByDescending(item => new System.Version(item.ReleaseTag)).First())
                     .ToList();

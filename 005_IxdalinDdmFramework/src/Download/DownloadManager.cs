@@ -189,6 +189,14 @@ namespace Ixdalin.Ddm.Download
         }
 
         /// <summary>
+        /// A release is installable when it is validated and not yet installed, or when its installation failed.
+        /// </summary>
+        public static bool IsInstallable(JobWrapper release)
+        {
+            return (release.ReleaseState >= ReleaseState.VerificationCompleted && release.ReleaseState < ReleaseState.Installing) || release.ReleaseState == ReleaseState.InstallationFailed;
+        }
+
+        /// <summary>
         /// Downloads the releases into &lt;download folder&gt;\&lt;product&gt;\&lt;release&gt;, checks each
         /// file's checksum and records each release's state in the history. Reports too little disk space
         /// through DdmDelegates.DelegateUpdateInfoBarOnLessDisk and the end through OnCompleted.
@@ -274,7 +282,7 @@ namespace Ixdalin.Ddm.Download
         {
             lock (this.SyncRoot)
             {
-                this.MainModel.NoOfInstallableUpdates = this.MainModel.History.CompletedDownloads.Count(item => (item.ReleaseState >= ReleaseState.VerificationCompleted && item.ReleaseState < ReleaseState.Installing) || item.ReleaseState == ReleaseState.InstallationFailed);
+                this.MainModel.NoOfInstallableUpdates = this.MainModel.History.CompletedDownloads.Count(IsInstallable);
             }
 
             CommonMethods.DdmDelegates.DelegateShowInstallableUpdateBadge?.Invoke();
