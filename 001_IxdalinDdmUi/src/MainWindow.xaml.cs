@@ -117,6 +117,8 @@ namespace Ixdalin.Ddm.Ui
             Framework.Common.CommonMethods.DdmDelegates.DelegateShowDdmUi += this.PopUpDdm;
             Framework.Common.CommonMethods.DdmDelegates.DelegateShowInstallableUpdateBadge += this.ShowOrHideBadge;
             Framework.Common.CommonMethods.DdmDelegates.DelegateResetAutomaticSearchInterval += this.mainWindowViewModel.ResetPollingWorkerInterval;
+            // This may be null if no tab has the tag "Downloads". The badge code checks for that.
+            this.downloadsMenu = this.mainWindowViewModel.MenuNavigator.MenuItems.FirstOrDefault(item => item.Tag == "Downloads");
             if (File.Exists(Framework.Common.CommonMethods.Settings.DownloadHistoryFilePath))
             {
                 // The window is hidden only when a history file exists, the EULA is accepted and
@@ -137,8 +139,6 @@ namespace Ixdalin.Ddm.Ui
                 this.mainWindowViewModel.MainModel.History.ReadComputerStatistics();
             }
 
-            // This may be null if no tab has the tag "Downloads". The badge code checks for that.
-            this.downloadsMenu = this.mainWindowViewModel.MenuNavigator.MenuItems.FirstOrDefault(item => item.Tag == "Downloads");
             this.mainWindowViewModel.DownloadManager.InitializeBitsManager();
             // The task is not awaited. ConfigureAwait(true) keeps its continuations on the UI
             // context.

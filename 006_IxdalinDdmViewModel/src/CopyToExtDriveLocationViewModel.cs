@@ -74,14 +74,14 @@ namespace Ixdalin.Ddm.ViewModel.Ui
         }
 
         /// <summary>
-        /// Copies the chosen releases' folders from the download folder to the drive folder,
+        /// Copies the chosen releases' folders from their download folders to the drive folder,
         /// replacing files of the same name.
         /// </summary>
-        internal static void CopyReleases(IEnumerable<DownloadedJobs> releases, string sourceFolder, string targetFolder, CancellationToken token)
+        internal static void CopyReleases(IEnumerable<DownloadedJobs> releases, string targetFolder, CancellationToken token)
         {
             foreach (var release in releases.Where(item => item.IsChecked))
             {
-                string source = Path.Combine(sourceFolder, release.ProductName, release.ReleaseTag);
+                string source = Path.Combine(release.DownloadDestination, release.ProductName, release.ReleaseTag);
                 foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
                 {
                     token.ThrowIfCancellationRequested();
@@ -116,7 +116,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             bool copied = false;
             try
             {
-                await Task.Run(() => CopyReleases(this.PackagesForCopy, CommonMethods.Settings.DownloadFolderPath, target, this.Token), this.Token);
+                await Task.Run(() => CopyReleases(this.PackagesForCopy, target, this.Token), this.Token);
                 copied = true;
             }
             catch (Exception ex)

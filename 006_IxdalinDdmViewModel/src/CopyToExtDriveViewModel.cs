@@ -91,7 +91,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             {
                 return mainDto.History.CompletedDownloads
                     .Where(item => item.ProductName == productSelected && item.ReleaseState >= ReleaseState.VerificationCompleted)
-                    .Select(item => new DownloadedJobs { ProductName = item.ProductName, ReleaseTag = item.ReleaseTag })
+                    .Select(item => new DownloadedJobs { ProductName = item.ProductName, ReleaseTag = item.ReleaseTag, DownloadDestination = item.DownloadDestination })
                     .ToList();
             }
         }

@@ -23,7 +23,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
                 // Releases being downloaded can't be deleted.
                 this.ReleaseList = mainModel.History.CompletedDownloads
                     .Where(item => item.ReleaseState != ReleaseState.Downloading)
-                    .Select(item => new DownloadedJobs { ProductName = item.ProductName, ReleaseTag = item.ReleaseTag })
+                    .Select(item => new DownloadedJobs { ProductName = item.ProductName, ReleaseTag = item.ReleaseTag, DownloadDestination = item.DownloadDestination })
                     .ToList();
             }
 
@@ -65,7 +65,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             {
                 foreach (var release in chosen)
                 {
-                    string folder = Path.Combine(CommonMethods.Settings.DownloadFolderPath, release.ProductName, release.ReleaseTag);
+                    string folder = Path.Combine(release.DownloadDestination, release.ProductName, release.ReleaseTag);
                     try
                     {
                         if (Directory.Exists(folder))

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using Ixdalin.Ddm.Download;
 using Ixdalin.Ddm.Dto;
 using Ixdalin.Ddm.Framework.Common;
 using Ixdalin.Ddm.Logger;
@@ -25,7 +26,8 @@ namespace Ixdalin.Ddm.ViewModel.Ui
         public MainDto MainModel { get; private set; }
 
         /// <summary>
-        /// The download folder (Settings.DownloadFolderPath); a new one is stored in the settings.
+        /// The download folder (Settings.DownloadFolderPath); a new one is stored in the settings,
+        /// and the history is saved there.
         /// </summary>
         public string DownloadFolderPath
         {
@@ -39,6 +41,12 @@ namespace Ixdalin.Ddm.ViewModel.Ui
                 LogManager.GetInstance().WriteLog("Download folder - " + value, LogLevelStates.Information);
                 CommonMethods.Settings.DownloadFolderPath = value;
                 CommonMethods.Settings.WriteSettings();
+                lock (DownloadManager.GetInstance().SyncRoot)
+                {
+                    CommonMethods.SaveHistory(CommonMethods.Settings.DownloadHistoryFilePath, this.MainModel.History);
+                }
+
+                CommonMethods.DdmDelegates.DelegateDownloadFolderChanged?.Invoke();
                 this.AssignDriveDetails();
             }
         }

@@ -173,14 +173,20 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             }
 
             this.MainModel.History = history;
+            if (this.DownloadManager != null && this.DownloadManager.MainModel == this.MainModel)
+            {
+                this.DownloadManager.UpdateNoOfInstallableUpdates();
+            }
         }
 
         /// <summary>
         /// Watches the download history file, so a change by another program (the service, the
-        /// /deletedownloads run) is read into MainModel.History.
+        /// /deletedownloads run) is read into MainModel.History; follows a new download folder.
         /// </summary>
         public void FileWatcherInitialization()
         {
+            this.historyWatcher?.Dispose();
+            CommonMethods.DdmDelegates.DelegateDownloadFolderChanged = this.FileWatcherInitialization;
             string filePath = CommonMethods.Settings.DownloadHistoryFilePath;
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             this.historyWatcher = new FileSystemWatcher(Path.GetDirectoryName(filePath), Path.GetFileName(filePath));
@@ -315,17 +321,21 @@ namespace Ixdalin.Ddm.ViewModel.Ui
         private void HistoryFileChanged(object sender, FileSystemEventArgs e)
         {
             var mainModel = this.MainModel;
-            var stored = CommonMethods.Deserialize<DownloadHistory>(e.FullPath);
 
-            // This program's own saves leave the file equal to the history in memory; only another
-            // program's change is read in.
-            if (mainModel == null || stored == null || (mainModel.History != null && ToXml(stored) == ToXml(mainModel.History)))
+            // This program's own saves are not read back, and none comes between the read and the
+            // replacement: the downloads go on updating the releases of the history in memory.
+            lock (Download.DownloadManager.GetInstance().SyncRoot)
             {
-                return;
+                var stored = CommonMethods.DeserializeOutsideChange<DownloadHistory>(e.FullPath);
+                if (mainModel == null || stored == null || (mainModel.History != null && ToXml(stored) == ToXml(mainModel.History)))
+                {
+                    return;
+                }
+
+                LogManager.GetInstance().WriteLog("Download history changed by another program, read again", LogLevelStates.Information);
+                mainModel.History = stored;
             }
 
-            LogManager.GetInstance().WriteLog("Download history changed by another program, read again", LogLevelStates.Information);
-            mainModel.History = stored;
             if (this.DownloadManager != null && this.DownloadManager.MainModel == mainModel)
             {
                 this.DownloadManager.UpdateNoOfInstallableUpdates();

@@ -51,7 +51,11 @@ namespace Ixdalin.Ddm.Tests
 
         private void History(params BitsJobWrapper[] releases)
         {
-            releases.ToList().ForEach(this.main.History.CompletedDownloads.Add);
+            foreach (var release in releases)
+            {
+                release.DownloadDestination = this.Folder;
+                this.main.History.CompletedDownloads.Add(release);
+            }
         }
 
         private string ReleaseFile(string product, string tag, string name, int size)
@@ -256,7 +260,7 @@ namespace Ixdalin.Ddm.Tests
         [Fact]
         public void CopyToDriveReportsNoSuccessWhenCancelledOrTheReleaseIsMissing()
         {
-            var jobs = new List<DownloadedJobs> { new DownloadedJobs { ProductName = "P", ReleaseTag = "1.0", IsChecked = true } };
+            var jobs = new List<DownloadedJobs> { new DownloadedJobs { ProductName = "P", ReleaseTag = "1.0", IsChecked = true, DownloadDestination = this.Folder } };
             string drive = Path.Combine(this.Folder, "drive");
             this.ReleaseFile("P", "1.0", "setup.exe", 3);
             var cancelled = new CancellationTokenSource();
@@ -299,6 +303,14 @@ namespace Ixdalin.Ddm.Tests
             Assert.Equal(1, this.main.NoOfInstallableUpdates);
             Assert.Equal(1000, folder.DdmUsedSize - new FileInfo(CommonMethods.Settings.DownloadHistoryFilePath).Length);
             Assert.Equal(1, this.closed);
+
+            // A new folder gets the history; a release downloaded before the change is deleted from its own folder.
+            folder.DownloadFolderPath = Path.Combine(this.Folder, "new");
+            Assert.Equal(2, CommonMethods.Deserialize<DownloadHistory>(Path.Combine(this.Folder, "new", Constants.DownloadHistoryFile)).CompletedDownloads.Count);
+            cleanUp = this.Dialog(new DeleteReleaseViewModel(this.main));
+            cleanUp.ModifyIsCheckedData(cleanUp.ReleaseList[0], "SelectionChanged");
+            cleanUp.NextCommand.Execute(null);
+            Assert.False(Directory.Exists(Path.Combine(this.Folder, "P", "2.0")));
         }
     }
 }

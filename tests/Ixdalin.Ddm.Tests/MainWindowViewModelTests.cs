@@ -45,6 +45,7 @@ namespace Ixdalin.Ddm.Tests
         {
             this.viewModel.WindowClosing();
             this.viewModel.Dispose();
+            CommonMethods.DdmDelegates.DelegateDownloadFolderChanged = null;
             CommonMethods.Settings.UseProxy = false;
             if (this.savedSettings != null)
             {
@@ -243,14 +244,36 @@ namespace Ixdalin.Ddm.Tests
         }
 
         [Fact]
-        public void HistoryIsReadAgainWhenAnotherProgramChangesIt()
+        public void HistoryIsReadAgainWhenAnotherProgramChangesItButNotAfterItsOwnSaves()
         {
-            CommonMethods.SaveHistory(CommonMethods.Settings.DownloadHistoryFilePath, new DownloadHistory { CustomerNumber = "1001" });
+            var history = new DownloadHistory { CustomerNumber = "1001" };
+            foreach (int state in new[] { ReleaseState.VerificationCompleted, ReleaseState.InstallationFailed, ReleaseState.Installed })
+            {
+                history.CompletedDownloads.Add(new Dto.BITSWrapper.BitsJobWrapper { ProductName = "P", ReleaseTag = state.ToString(), ReleaseState = state });
+            }
+
+            CommonMethods.SaveHistory(CommonMethods.Settings.DownloadHistoryFilePath, history);
+            this.viewModel.DownloadManager = DownloadManager.GetInstance();
+            this.viewModel.DownloadManager.MainModel = this.viewModel.MainModel;
             this.viewModel.ReadAndInitializeDownloadHistory();
             Assert.Equal("1001", this.viewModel.MainModel.History.CustomerNumber);
+            Assert.Equal(2, this.viewModel.MainModel.NoOfInstallableUpdates);
             this.viewModel.FileWatcherInitialization();
 
-            CommonMethods.SaveHistory(CommonMethods.Settings.DownloadHistoryFilePath, new DownloadHistory { CustomerNumber = "2002" });
+            // The program's own save, overtaken by a change in memory, is not read back.
+            history = this.viewModel.MainModel.History;
+            CommonMethods.SaveHistory(CommonMethods.Settings.DownloadHistoryFilePath, history);
+            history.CustomerNumber = "3003";
+            Thread.Sleep(1500);
+            Assert.Same(history, this.viewModel.MainModel.History);
+
+            // Another program's change is read in, from a new download folder too.
+            new DownloadFolderViewModel(this.viewModel.MainModel).DownloadFolderPath = Path.Combine(this.folder, "new");
+            using (var stream = File.Create(CommonMethods.Settings.DownloadHistoryFilePath))
+            {
+                new System.Xml.Serialization.XmlSerializer(typeof(DownloadHistory)).Serialize(stream, new DownloadHistory { CustomerNumber = "2002" });
+            }
+
             for (int i = 0; i < 100 && this.viewModel.MainModel.History.CustomerNumber != "2002"; i++)
             {
                 Thread.Sleep(100);

@@ -14,6 +14,11 @@ namespace Ixdalin.Ddm.Dto
         public string ReleaseTag { get; set; }
 
         /// <summary>
+        /// The download folder of the release.
+        /// </summary>
+        public string DownloadDestination { get; set; }
+
+        /// <summary>
         /// Whether the user chose the release.
         /// </summary>
         public bool IsChecked

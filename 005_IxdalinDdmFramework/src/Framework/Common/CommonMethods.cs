@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,6 +21,11 @@ namespace Ixdalin.Ddm.Framework.Common
         /// The texts read by ReadResourceFile, by key.
         /// </summary>
         private static readonly ConcurrentDictionary<string, string> LocalizedTexts = new ConcurrentDictionary<string, string>();
+
+        /// <summary>
+        /// What this program last wrote to each file through SaveHistory, by full path.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, byte[]> SavedContents = new ConcurrentDictionary<string, byte[]>();
 
         static CommonMethods()
         {
@@ -132,6 +138,20 @@ namespace Ixdalin.Ddm.Framework.Common
         /// </summary>
         public static T Deserialize<T>(string filePath)
         {
+            return Deserialize<T>(filePath, false);
+        }
+
+        /// <summary>
+        /// Reads an XML file that another program changed; null when it holds what this program last
+        /// wrote there, or when it is missing or can't be read.
+        /// </summary>
+        public static T DeserializeOutsideChange<T>(string filePath)
+        {
+            return Deserialize<T>(filePath, true);
+        }
+
+        private static T Deserialize<T>(string filePath, bool outsideChangeOnly)
+        {
             if (!File.Exists(filePath))
             {
                 return default(T);
@@ -140,7 +160,14 @@ namespace Ixdalin.Ddm.Framework.Common
             WaitFileMutex();
             try
             {
-                using (var stream = File.OpenRead(filePath))
+                byte[] content = File.ReadAllBytes(filePath);
+                byte[] saved;
+                if (outsideChangeOnly && SavedContents.TryGetValue(Path.GetFullPath(filePath), out saved) && saved.SequenceEqual(content))
+                {
+                    return default(T);
+                }
+
+                using (var stream = new MemoryStream(content))
                 {
                     return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
                 }
@@ -166,9 +193,11 @@ namespace Ixdalin.Ddm.Framework.Common
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                 string temporaryFile = filePath + ".tmp";
-                using (var stream = File.Create(temporaryFile))
+                using (var stream = new MemoryStream())
                 {
                     new XmlSerializer(typeof(T)).Serialize(stream, data);
+                    File.WriteAllBytes(temporaryFile, stream.ToArray());
+                    SavedContents[Path.GetFullPath(filePath)] = stream.ToArray();
                 }
 
                 File.Copy(temporaryFile, filePath, true);

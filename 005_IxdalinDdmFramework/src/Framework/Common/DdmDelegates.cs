@@ -23,5 +23,10 @@ namespace Ixdalin.Ddm.Framework.Common
         /// Recomputes the drive figures of the download folder, after releases were deleted.
         /// </summary>
         public Action DelegateUpdateDriveDetails;
+
+        /// <summary>
+        /// Follows a new download folder: the history watcher watches the history file there.
+        /// </summary>
+        public Action DelegateDownloadFolderChanged;
     }
 }
