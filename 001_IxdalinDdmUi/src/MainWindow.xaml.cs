@@ -528,7 +528,7 @@ namespace Ixdalin.Ddm.Ui
 
                 if (this.mainWindowViewModel.MainModel.IsDownloadCompleted)
                 {
-                    this.SetLandingPage(selectedTabName);
+                    this.SetLandingPage(selectedTabName ?? this.mainWindowViewModel.SelectedMenuItem.ViewModel);
                 }
 
                 this.ChangeIconOnStatus();

@@ -175,6 +175,28 @@ namespace Ixdalin.Ddm.Tests
         }
 
         [Fact]
+        public void ProxySettingsThatFormNoAddressEndTheConnectionTestAsDisconnectedAndTheLoginAsFailed()
+        {
+            var model = this.viewModel.MainModel;
+            var messages = new List<InformationBarModel>();
+            model.InternetConnectionModel.OnCompleted += messages.Add;
+            model.LoginModel.OnCompleted += messages.Add;
+            var connection = new InternetConnectionViewModel(model, CancellationToken.None) { NoProxy = false, ProxyHost = string.Empty, ProxyPort = 8080 };
+            var navigated = new TaskCompletionSource<string>();
+            model.DelegateUpdateNavigation = navigated.SetResult;
+            connection.TestConnectionCommand.Execute(null);
+
+            Assert.True(navigated.Task.Wait(15000));
+            Assert.False(model.IsInternetConnectionSuccess);
+            Assert.Equal("Disconnected", messages.Last().Message);
+
+            connection.ProxyHost = "127.0.0.1";
+            connection.ProxyPort = 70000;
+            Assert.False(model.LoginModel.Login());
+            Assert.Equal("Login failed.", messages.Last().Message);
+        }
+
+        [Fact]
         public void LoginTestSetsTheLoginTask()
         {
             var model = this.viewModel.MainModel;

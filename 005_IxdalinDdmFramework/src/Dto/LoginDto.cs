@@ -72,7 +72,7 @@ namespace Ixdalin.Ddm.Dto
                 LogManager.GetInstance().WriteLog("Login failed - " + ex.Message, LogLevelStates.Error);
                 BaseCore.Cookies = null;
                 int status = BaseCore.GetStatusCode(ex);
-                information.Message = status == (int)HttpStatusCode.Unauthorized || status == (int)HttpStatusCode.Forbidden ? CommonMethods.GetLocalizedText("MessageLoginFailure", "Login failed.") : CommonMethods.GetLocalizedText("MessageServiceNotAvailable", "The DDM server is not available.");
+                information.Message = status == (int)HttpStatusCode.Unauthorized || status == (int)HttpStatusCode.Forbidden || ex.InnerException is UriFormatException ? CommonMethods.GetLocalizedText("MessageLoginFailure", "Login failed.") : CommonMethods.GetLocalizedText("MessageServiceNotAvailable", "The DDM server is not available.");
                 information.Type = MessageType.High;
             }
 

@@ -26,10 +26,20 @@ namespace Ixdalin.Ddm.Framework
         /// A request to the DDM server: the URL relative to the server's base URL setting, through
         /// the proxy settings and with the session cookies.
         /// </summary>
+        /// <exception cref="WebException">The proxy settings form no address</exception>
         public static HttpWebRequest CreateRequest(string relativeUrl)
         {
             var request = (HttpWebRequest)WebRequest.Create(GetServerUri(relativeUrl));
-            request.Proxy = GetProxy();
+            try
+            {
+                request.Proxy = GetProxy();
+            }
+            catch (UriFormatException ex)
+            {
+                // Proxy settings that form no address end the call as an unreachable proxy does.
+                throw new WebException(ex.Message, ex);
+            }
+
             request.CookieContainer = Cookies ?? (Cookies = new CookieContainer());
             request.Timeout = 30000;
             return request;

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Resources;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
@@ -30,8 +32,12 @@ namespace Ixdalin.Ddm.Framework.Common
         static CommonMethods()
         {
             DdmDelegates = new DdmDelegates();
-            // Guards the history and settings files across the user's programs and the service.
-            FileMutex = new Mutex(false, @"Global\IxdalinDdmFileMutex");
+            // Guards the history and settings files across the user's programs and the service,
+            // whichever of them creates it.
+            var security = new MutexSecurity();
+            security.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow));
+            bool createdNew;
+            FileMutex = new Mutex(false, @"Global\IxdalinDdmFileMutex", out createdNew, security);
         }
 
         public static DdmSettings Settings { get; private set; }
