@@ -195,11 +195,11 @@ namespace Ixdalin.Ddm.Tests
         [Fact]
         public void InstallableUpdatesInstallNowWritesTheParameterFileAndLaterOnlyCloses()
         {
-            this.History(Release("P", "1.0", ReleaseState.VerificationCompleted), Release("P", "1.10", ReleaseState.Ready), Release("P", "1.9", ReleaseState.Ready), Release("Q", "3.0", ReleaseState.InstallationFailed), Release("R", "1.0", ReleaseState.Installed), Release("S", "1.0", ReleaseState.ChecksumFailed));
+            this.History(Release("P", "1.0", ReleaseState.VerificationCompleted), Release("P", "1.10", ReleaseState.Ready), Release("P", "1.9", ReleaseState.Ready), Release("Q", "3.0", ReleaseState.InstallationFailed), Release("R", "1.0", ReleaseState.Installed), Release("S", "1.0", ReleaseState.ChecksumFailed), Release("T", "1.0", (int)Installer.Common.InstallState.INSTALLATION_ABORTED));
             CommonMethods.ContractIkey = "IKEY";
             var viewModel = this.Dialog(new InstallableUpdatesViewModel(this.main));
             viewModel.GetProductList();
-            Assert.Equal(new[] { "P 1.10", "Q 3.0" }, viewModel.Products.Select(item => item.ProductName + " " + item.ReleaseTag));
+            Assert.Equal(new[] { "P 1.10", "Q 3.0", "T 1.0" }, viewModel.Products.Select(item => item.ProductName + " " + item.ReleaseTag));
 
             viewModel.DontShowOnStart = true;
             Assert.True(CommonMethods.Deserialize<DdmSettings>(DdmSettings.SettingsFilePath).DontShowInstallOnStart);
@@ -213,7 +213,7 @@ namespace Ixdalin.Ddm.Tests
             try
             {
                 viewModel.NextCommand.Execute(null);
-                Assert.Equal("P,Q;IKEY;en;0;0.0", File.ReadAllText(InstallerParameterCreator.FilePath));
+                Assert.Equal("P,Q,T;IKEY;en;0;0.0", File.ReadAllText(InstallerParameterCreator.FilePath));
             }
             finally
             {

@@ -134,6 +134,7 @@ namespace Ixdalin.Ddm.Tests
                 Release(Esi, "2.1", ReleaseState.Ready, "2.0"),
                 Release(Esi, "2.2", ReleaseState.Ready, "2.1", "1.0"),
                 Release(Esi, "3.0", ReleaseState.Ready, "2.5"),
+                Release(Esi, "2.5", ReleaseState.DownloadFailed),
                 Release("DDM", "4.0", ReleaseState.Ready),
             };
             releases[2].IsReleaseTypeIU = true;
@@ -160,7 +161,7 @@ namespace Ixdalin.Ddm.Tests
                 Assert.Equal(new Version(8, 0), ProductVersionReader.GetProductVersion("P", jobs));
                 ProductVersionReader.UpdateProductGuidToList("P", "{DDM-TEST-MISSING}");
                 Assert.Equal(new Version(1, 5), ProductVersionReader.GetProductVersion("P", jobs));
-                Assert.Null(ProductVersionReader.GetProductVersion("Q", new List<JobWrapper>()));
+                Assert.Equal(new Version(0, 0), ProductVersionReader.GetProductVersion("Q", new List<JobWrapper>()));
             }
             finally
             {

@@ -49,9 +49,9 @@ namespace Ixdalin.Ddm.Tests
         [Fact]
         public void EsiNetworkInstallationStartsTheSetupOfTheNewestDownloadedFullReleaseOfTheChain()
         {
-            var intermediate = Release(Esi, "2.1", ReleaseState.Ready, "2.0");
+            var intermediate = Release(Esi, "2.1", ReleaseState.VerificationCompleted, "2.0");
             intermediate.IsReleaseTypeIU = true;
-            WriteHistory(Release(Esi, "1.0", ReleaseState.Installed), Release(Esi, "2.0", ReleaseState.Ready), intermediate, Release(Esi, "3.0", ReleaseState.Ready, "2.5"), Release(Esi, "4.0", ReleaseState.Downloading));
+            WriteHistory(Release(Esi, "1.0", ReleaseState.Installed), Release(Esi, "2.0", ReleaseState.VerificationCompleted), intermediate, Release(Esi, "3.0", ReleaseState.VerificationCompleted, "2.5"), Release(Esi, "4.0", ReleaseState.Downloading));
             string log = Path.Combine(LogManager.LogFilePath, System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".log");
             long logLength = File.Exists(log) ? new FileInfo(log).Length : 0;
             try
@@ -67,6 +67,13 @@ namespace Ixdalin.Ddm.Tests
             string written = File.ReadAllText(log).Substring((int)logLength);
             Assert.Contains("ESI[tronic]2.0 installed version - 1.5", written);
             Assert.Contains("Network installer file path - " + Path.Combine(this.Folder, Esi, "2.0", "ESItronic_20", @"Software\setup_unc.exe") + ", parameter - /LANG=en", written);
+
+            // Without an installed version; 3.0 needs 2.5, whose download failed.
+            WriteHistory(Release(Esi, "2.0", ReleaseState.VerificationCompleted), Release(Esi, "2.5", ReleaseState.DownloadFailed), Release(Esi, "3.0", ReleaseState.VerificationCompleted, "2.5"));
+            Deliver(DdmServiceCommand.EsiNetworkinstallation);
+            written = File.ReadAllText(log).Substring(written.Length + (int)logLength);
+            Assert.Contains("ESI[tronic]2.0 installed version - 0.0", written);
+            Assert.Contains("Network installer file path - " + Path.Combine(this.Folder, Esi, "2.0", "ESItronic_20", @"Software\setup_unc.exe"), written);
         }
     }
 }

@@ -2,7 +2,8 @@ namespace Ixdalin.Ddm.Framework
 {
     /// <summary>
     /// The state of a release in the history files. The numbers are stored, so they never change;
-    /// every state before VerificationCompleted is a release that is not yet usable.
+    /// every state before VerificationCompleted is a release that is not yet usable, and a verified
+    /// release is ready to install.
     /// </summary>
     public static class ReleaseState
     {
@@ -12,7 +13,7 @@ namespace Ixdalin.Ddm.Framework
         public const int DownloadFailed = 3;
         public const int ChecksumFailed = 4;
         public const int VerificationCompleted = 20;
-        public const int Ready = 30;
+        public const int Ready = VerificationCompleted;
         public const int Installing = 40;
         public const int Installed = 50;
         public const int InstallationFailed = 60;

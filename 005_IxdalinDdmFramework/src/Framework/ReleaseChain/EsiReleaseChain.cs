@@ -9,7 +9,7 @@ namespace Ixdalin.Ddm.Framework.ReleaseChain
     /// <summary>
     /// The chain of a product's downloaded releases: a release that depends on nothing starts a
     /// chain, and a release belongs to it when every release it depends on is downloaded and one
-    /// of them belongs to it.
+    /// of them belongs to it. Only releases that passed verification count as downloaded.
     /// </summary>
     public class EsiReleaseChain
     {
@@ -22,7 +22,7 @@ namespace Ixdalin.Ddm.Framework.ReleaseChain
         public EsiReleaseChain(string productName, List<JobWrapper> completedDownloads, bool includeIntermediateUpdates, string ikey)
         {
             LogManager.GetInstance().WriteLog(string.Format("Release chain of {0}, IKey {1}", productName, ikey), LogLevelStates.Debug);
-            foreach (var release in completedDownloads.Where(item => productName.Equals(item.ProductName, StringComparison.OrdinalIgnoreCase) && (includeIntermediateUpdates || !item.IsReleaseTypeIU)))
+            foreach (var release in completedDownloads.Where(item => productName.Equals(item.ProductName, StringComparison.OrdinalIgnoreCase) && item.ReleaseState >= ReleaseState.VerificationCompleted && (includeIntermediateUpdates || !item.IsReleaseTypeIU)))
             {
                 Version version;
                 if (Version.TryParse(release.ReleaseTag, out version))

@@ -28,7 +28,7 @@ namespace Ixdalin.Ddm.Framework.VersionReader
 
         /// <summary>
         /// The installed version of the product: the DisplayVersion of its uninstall key, else the
-        /// newest of the releases that the history records as installed; null when neither is known.
+        /// newest of the releases that the history records as installed; 0.0 when neither is known.
         /// </summary>
         /// <param name="productName">The product</param>
         /// <param name="jobs">The product's releases in the download history</param>
@@ -44,7 +44,7 @@ namespace Ixdalin.Ddm.Framework.VersionReader
 
             LogManager.GetInstance().WriteLog(string.Format("{0} - no installed version in the registry", productName), LogLevelStates.Debug);
             return jobs.Where(item => item.ReleaseState == ReleaseState.Installed && Version.TryParse(item.ReleaseTag, out version))
-                .Select(item => new Version(item.ReleaseTag)).OrderBy(item => item).LastOrDefault();
+                .Select(item => new Version(item.ReleaseTag)).OrderBy(item => item).LastOrDefault() ?? new Version(0, 0);
         }
     }
 }

@@ -13,6 +13,6 @@ namespace Ixdalin.Ddm.Installer.Common
         /// <summary>
         /// An installation that the end of the user's session broke off.
         /// </summary>
-        INSTALLATION_ABORTED = 61
+        INSTALLATION_ABORTED = ReleaseState.InstallationFailed
     }
 }
