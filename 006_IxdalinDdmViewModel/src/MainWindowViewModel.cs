@@ -173,10 +173,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             }
 
             this.MainModel.History = history;
-            if (this.DownloadManager != null && this.DownloadManager.MainModel == this.MainModel)
-            {
-                this.DownloadManager.UpdateNoOfInstallableUpdates();
-            }
+            this.CountInstallableUpdates(this.MainModel);
         }
 
         /// <summary>
@@ -336,6 +333,14 @@ namespace Ixdalin.Ddm.ViewModel.Ui
                 mainModel.History = stored;
             }
 
+            this.CountInstallableUpdates(mainModel);
+        }
+
+        /// <summary>
+        /// Counts the installable releases of the history that was read, once the download manager has the model.
+        /// </summary>
+        private void CountInstallableUpdates(MainDto mainModel)
+        {
             if (this.DownloadManager != null && this.DownloadManager.MainModel == mainModel)
             {
                 this.DownloadManager.UpdateNoOfInstallableUpdates();

@@ -202,8 +202,9 @@ namespace Ixdalin.Ddm.Framework.Common
                 using (var stream = new MemoryStream())
                 {
                     new XmlSerializer(typeof(T)).Serialize(stream, data);
-                    File.WriteAllBytes(temporaryFile, stream.ToArray());
-                    SavedContents[Path.GetFullPath(filePath)] = stream.ToArray();
+                    byte[] content = stream.ToArray();
+                    File.WriteAllBytes(temporaryFile, content);
+                    SavedContents[Path.GetFullPath(filePath)] = content;
                 }
 
                 File.Copy(temporaryFile, filePath, true);
