@@ -320,13 +320,25 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             var mainModel = this.MainModel;
 
             // This program's own saves are not read back, and none comes between the read and the
-            // replacement: the downloads go on updating the releases of the history in memory.
-            lock (Download.DownloadManager.GetInstance().SyncRoot)
+            // replacement; the active downloads stand in the stored history as the same objects, so
+            // their ends are recorded in the history that is saved.
+            var downloadManager = Download.DownloadManager.GetInstance();
+            lock (downloadManager.SyncRoot)
             {
                 var stored = CommonMethods.DeserializeOutsideChange<DownloadHistory>(e.FullPath);
                 if (mainModel == null || stored == null || (mainModel.History != null && ToXml(stored) == ToXml(mainModel.History)))
                 {
                     return;
+                }
+
+                var releases = stored.CompletedDownloads;
+                foreach (var active in downloadManager.ActiveDownloads)
+                {
+                    int index = releases.IndexOf(releases.FirstOrDefault(item => item.ProductName == active.ProductName && item.ReleaseTag == active.ReleaseTag));
+                    if (index >= 0)
+                    {
+                        releases[index] = active;
+                    }
                 }
 
                 LogManager.GetInstance().WriteLog("Download history changed by another program, read again", LogLevelStates.Information);

@@ -46,6 +46,7 @@ namespace Ixdalin.Ddm.Tests
             this.viewModel.WindowClosing();
             this.viewModel.Dispose();
             CommonMethods.DdmDelegates.DelegateDownloadFolderChanged = null;
+            DownloadManager.GetInstance().ActiveDownloads.Clear();
             CommonMethods.Settings.UseProxy = false;
             if (this.savedSettings != null)
             {
@@ -289,11 +290,14 @@ namespace Ixdalin.Ddm.Tests
             Thread.Sleep(1500);
             Assert.Same(history, this.viewModel.MainModel.History);
 
-            // Another program's change is read in, from a new download folder too.
+            // Another program's change is read in, from a new download folder too; an active download
+            // stays the release whose end is recorded.
             new DownloadFolderViewModel(this.viewModel.MainModel).DownloadFolderPath = Path.Combine(this.folder, "new");
+            var active = new Dto.BITSWrapper.BitsJobWrapper { ProductName = "KTS", ReleaseTag = "3.1.0.0", ReleaseState = ReleaseState.Downloading };
+            this.viewModel.DownloadManager.ActiveDownloads.Add(active);
             using (var stream = File.Create(CommonMethods.Settings.DownloadHistoryFilePath))
             {
-                new System.Xml.Serialization.XmlSerializer(typeof(DownloadHistory)).Serialize(stream, new DownloadHistory { CustomerNumber = "2002" });
+                new System.Xml.Serialization.XmlSerializer(typeof(DownloadHistory)).Serialize(stream, new DownloadHistory { CustomerNumber = "2002", CompletedDownloads = { new Dto.BITSWrapper.BitsJobWrapper { ProductName = "KTS", ReleaseTag = "3.1.0.0", ReleaseState = ReleaseState.Downloading } } });
             }
 
             for (int i = 0; i < 100 && this.viewModel.MainModel.History.CustomerNumber != "2002"; i++)
@@ -302,6 +306,7 @@ namespace Ixdalin.Ddm.Tests
             }
 
             Assert.Equal("2002", this.viewModel.MainModel.History.CustomerNumber);
+            Assert.Same(active, this.viewModel.MainModel.History.CompletedDownloads.Single());
         }
 
         private string[] EnabledTabs()

@@ -68,7 +68,7 @@ namespace Ixdalin.Ddm.Installer
             }
 
             var stateWriter = new InstallationStateWriter(this.HistoryFolder);
-            string setup = this.GetSetupPath(release, Path.Combine(this.HistoryFolder, release.ProductName, release.ReleaseTag));
+            string setup = this.GetSetupPath(release, Path.Combine(release.DownloadDestination ?? this.HistoryFolder, release.ProductName, release.ReleaseTag));
             if (!File.Exists(setup) || !CommonMethods.FileDigitallySigned(setup, false))
             {
                 LogManager.GetInstance().WriteLog(setup + " - " + (File.Exists(setup) ? CommonMethods.GetLocalizedText("MessageInvalidSignature", "The setup is not trusted. Please contact support.") : "is not available"), LogLevelStates.Warning);
