@@ -204,10 +204,9 @@ namespace Ixdalin.Ddm.Ui
             // Apply main thread culture for new threads
             // Because of strange issue in .net while set culture to spanish and default server culture is china..It always failed to convert string to time conversion..
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture.IetfLanguageTag);
-            // New threads get the culture in use before the switch to English, while the current
-            // thread parses and formats with English.
-            CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture;
+            // The current thread parses and formats with English, and new threads get the same.
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en");
+            CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture;
 
             // The matched culture's own name is stored, so the letter case may differ from the
             // saved setting.

@@ -204,9 +204,9 @@ namespace Ixdalin.Ddm.Ui
             }
             else
             {
-                // The Login tab is selected repeatedly until LoginViewModel.LoginTask has been
-                // set.
-                while (LoginViewModel.LoginTask == null)
+                // The Login tab is selected when no LoginViewModel has set LoginViewModel.LoginTask
+                // yet.
+                if (LoginViewModel.LoginTask == null)
                 {
                     this.mainWindowViewModel.SelectedMenuItem = this.mainWindowViewModel.MenuNavigator.MenuItems.Find(item => item.Tag == "Login");
                 }
@@ -274,7 +274,7 @@ namespace Ixdalin.Ddm.Ui
                 Framework.BaseCore.Cookies = null;
                 this.mainWindowViewModel.MainModel.History = new Dto.DownloadHistory
                 {
-                    CustomerNumber = this.mainWindowViewModel.MainModel.History.CustomerNumber,
+                    CustomerNumber = Framework.Common.CommonMethods.Settings.CustomerNumber,
                     CompletedDownloads = this.mainWindowViewModel.MainModel.History == null ? new ObservableCollection<BitsJobWrapper>() : new ObservableCollection<BitsJobWrapper>(this.mainWindowViewModel.MainModel.History.CompletedDownloads.Where(item => item.JobId != default(Guid)).ToList()),
                 };
 

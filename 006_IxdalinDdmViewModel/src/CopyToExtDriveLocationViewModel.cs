@@ -57,7 +57,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
 
             set
             {
-                // The first step's view drops the location model when it unloads after this one was built.
+                // Null until a location screen has set it, and again once the main model is disposed.
                 if (this.MainModel.CopytoExtDriveLocationModel == null)
                 {
                     this.MainModel.CopytoExtDriveLocationModel = new CopytoExtDriveLocationDto();

@@ -50,8 +50,8 @@ namespace Ixdalin.Ddm.Ui.View
         }
 
         /// <summary>
-        /// Disposes the view model and then the shared main model, each in its own try block, so a
-        /// failure in the first is logged and still lets the second run. Both fields are nulled
+        /// Disposes the view model; a failure is logged. The shared main model stays in use by the
+        /// next step and the rest of the program, so it is only let go. Both fields are nulled
         /// even when disposal throws.
         /// </summary>
         private void CopytoExtDrive_Unloaded(object sender, RoutedEventArgs e)
@@ -69,18 +69,7 @@ namespace Ixdalin.Ddm.Ui.View
                 this.copytoExtDriveVM = null;
             }
 
-            try
-            {
-                this.mainWindowModel.Dispose();
-            }
-            catch (Exception exception)
-            {
-                LogManager.GetInstance().WriteLog(string.Format("Copy to external drive main model unload : {0}", exception.Message), LogLevelStates.Error);
-            }
-            finally
-            {
-                this.mainWindowModel = null;
-            }
+            this.mainWindowModel = null;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace Ixdalin.Ddm.Ui.View
         private readonly MainDto mainWindowModel;
 
         /// <summary>
-        /// Reference count for token cancellation.
+        /// Stops a running copy; cancelled and disposed when the view unloads.
         /// </summary>
         private readonly CancellationTokenSource tokenSource = new CancellationTokenSource();
 
@@ -61,6 +61,14 @@ namespace Ixdalin.Ddm.Ui.View
             this.Loaded += (sender, e) =>
             {
                 this.copytoExtDriveLocationVM.DelegateCallMessageDialog = new ViewModel.CopyToExtDriveLocationViewModel.CallMessageDialog(this.DelegateCallMessageDialog);
+            };
+            this.Unloaded += (sender, e) =>
+            {
+                if (!this.tokenSource.IsCancellationRequested)
+                {
+                    this.tokenSource.Cancel();
+                    this.tokenSource.Dispose();
+                }
             };
         }
 

@@ -355,7 +355,7 @@ namespace Ixdalin.Ddm.Ui.View
 
             // SelectedContract can still be null here when no contract existed. The Unchecked
             // event is also routed here.
-            LogManager.GetInstance().WriteLog(string.Format("All infotype checked? {0}, Product - {1}, Contrat - {2}", productDetail.IsAllInfoType, productDetail.Name, productDetail.SelectedContract.ContractId), LogLevelStates.DEBUG);
+            LogManager.GetInstance().WriteLog(string.Format("All infotype checked? {0}, Product - {1}, Contrat - {2}", productDetail.IsAllInfoType, productDetail.Name, productDetail.SelectedContract?.ContractId), LogLevelStates.DEBUG);
         }
 
         /// <summary>

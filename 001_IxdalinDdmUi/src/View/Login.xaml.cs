@@ -57,7 +57,7 @@ namespace Ixdalin.Ddm.Ui.View
             }
 
             // Runs after the try, so the view model is disposed even when cancellation failed.
-            this.loginViewModel.Dispose();
+            this.loginViewModel?.Dispose();
             this.loginViewModel = null;
             this.DataContext = null;
         }

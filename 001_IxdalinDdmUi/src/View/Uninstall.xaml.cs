@@ -64,9 +64,8 @@ namespace Ixdalin.Ddm.Ui.View
             catch (Exception ex)
             {
                 LogManager.GetInstance().WriteLog($"Error in uninstall: {ex.Message}", LogLevelStates.Error);
-                // This is called from a worker thread, so Close here is a cross-thread call;
-                // downloadManager stays null and later cleanup is skipped.
-                this.Close();
+                // downloadManager stays null and later cleanup is skipped; the continuation closes
+                // the window on the UI thread.
             }
         }
 
