@@ -416,12 +416,15 @@ namespace Ixdalin.Ddm.Service
                 {
                     ServiceLauncher.SwShow = 0;
                     launchResult = ServiceLauncher.LaunchApplication("cmd /c start \"\" \"" + installedPath.Replace("\"", "") + "\"", "explorer", ref processInformation);
-                    ServiceLauncher.SwShow = 5;
                     LogManager.GetInstance().WriteLog(String.Format("installed path - {0}", installedPath), LogLevelStates.Information);
                 }
                 catch (Exception ex)
                 {
                     LogManager.GetInstance().WriteLog(String.Format("Url launching failed: {0}, {1} ", installedPath, ex.Message), LogLevelStates.Error);
+                }
+                finally
+                {
+                    ServiceLauncher.SwShow = 5;
                 }
 
                 string urlResult = launchResult ? "Done" : "Failed";
@@ -459,7 +462,7 @@ namespace Ixdalin.Ddm.Service
             LogManager.GetInstance().WriteLog(">> Call ESI network installation setup in logged in user context", LogLevelStates.Trace);
             Initialize();
 
-            var downloadHistory = CommonMethods.Deserialize<DownloadHistory>(CommonMethods.Settings.DownloadHistoryFilePath);
+            var downloadHistory = CommonMethods.Deserialize<DownloadHistory>(CommonMethods.Settings.DownloadHistoryFilePath) ?? new DownloadHistory();
             var esiHistory = new System.Collections.ObjectModel.ObservableCollection<BITSWrapper.BitsJobWrapper>(downloadHistory.CompletedDownloads.Where(item => item.ProductName == "ESI[tronic] 2.0" && item.ReleaseState >= ReleaseState.Ready && item.FileInformation != null && item.FileInformation.Count > 0));
 
             ProductInfoHistoryDto esiProduct = downloadHistory.SelectedProducts.FirstOrDefault(item => "ESI[tronic] 2.0".Equals(item.ProductName, StringComparison.OrdinalIgnoreCase));

@@ -45,63 +45,67 @@ namespace Ixdalin.Ddm.Service
                 return;
             }
 
-            // Subscribed before any install starts and removed at the end, so a shutdown during
-            // installation marks in-progress entries as failed.
+            // Subscribed before any install starts and removed at the end, even when something
+            // throws, so a shutdown during installation marks in-progress entries as failed.
             SystemEvents.SessionEnding += SystemEvents_SessionEnding;
-
-            CommonMethods.ReadArguments(arguments, "InstallUtil");
-
-            //Product name (Format of Product name: DDM, STAR_DIAGNOSIS, ESI[tronic] 2.0)
-            var productArrayToInstall = arguments[0];
-
-            string language = arguments[2];
-
-            string[] productArray = productArrayToInstall.Split(new char[] { ',' });
-
-            // An unknown or empty language name falls back to English for the resource files; the
-            // thread culture is always English regardless.
-            var currentCulture = CultureInfo.GetCultures(CultureTypes.AllCultures).FirstOrDefault(item => item.Name.Equals(language, StringComparison.OrdinalIgnoreCase));
-            if (currentCulture == null || string.IsNullOrEmpty(currentCulture.Name))
+            try
             {
-                currentCulture = new CultureInfo("en");
-            }
+                CommonMethods.ReadArguments(arguments, "InstallUtil");
 
-            // Force English culture for automatic updates.
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("en");
-            CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture;
+                //Product name (Format of Product name: DDM, STAR_DIAGNOSIS, ESI[tronic] 2.0)
+                var productArrayToInstall = arguments[0];
 
-            foreach (var resource in Constants.LocalizedResources)
-            {
-                CommonMethods.ReadResourceFile(currentCulture, resource);
-            }
+                string language = arguments[2];
+
+                string[] productArray = productArrayToInstall.Split(new char[] { ',' });
+
+                // An unknown or empty language name falls back to English for the resource files; the
+                // thread culture is always English regardless.
+                var currentCulture = CultureInfo.GetCultures(CultureTypes.AllCultures).FirstOrDefault(item => item.Name.Equals(language, StringComparison.OrdinalIgnoreCase));
+                if (currentCulture == null || string.IsNullOrEmpty(currentCulture.Name))
+                {
+                    currentCulture = new CultureInfo("en");
+                }
+
+                // Force English culture for automatic updates.
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en");
+                CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture;
+
+                foreach (var resource in Constants.LocalizedResources)
+                {
+                    CommonMethods.ReadResourceFile(currentCulture, resource);
+                }
             
 
-            //Read settings
-            CommonMethods.Initialize();
-            CommonMethods.Settings.ReadSettings();
-            downloadHistoryFilePath = CommonMethods.Settings.DownloadHistoryFilePath;
+                //Read settings
+                CommonMethods.Initialize();
+                CommonMethods.Settings.ReadSettings();
+                downloadHistoryFilePath = CommonMethods.Settings.DownloadHistoryFilePath;
 
-            // History files are assumed to sit beside the download history file, so the
-            // installation history path is derived from its parent folder.
-            historyFileBasePath = Directory.GetParent(downloadHistoryFilePath).FullName;
-            installationHistoryFile = Path.Combine(historyFileBasePath, Constants.InstallationHistoryFile);
+                // History files are assumed to sit beside the download history file, so the
+                // installation history path is derived from its parent folder.
+                historyFileBasePath = Directory.GetParent(downloadHistoryFilePath).FullName;
+                installationHistoryFile = Path.Combine(historyFileBasePath, Constants.InstallationHistoryFile);
 
-            // The fourth argument must be an integer; anything else throws before any install
-            // begins.
-            CommonMethods.SmartiKey = int.Parse(arguments[3]);
+                // The fourth argument must be an integer; anything else throws before any install
+                // begins.
+                CommonMethods.SmartiKey = int.Parse(arguments[3]);
 
-            LogManager.GetInstance().WriteLog(string.Format("InstallUtil - Installed DDM version - {0}", CommonMethods.LocalNddmVersion), LogLevelStates.Warning);
+                LogManager.GetInstance().WriteLog(string.Format("InstallUtil - Installed DDM version - {0}", CommonMethods.LocalNddmVersion), LogLevelStates.Warning);
 
-            //Force update DDM installation
-            ForceDdmInstallation(historyFileBasePath);
+                //Force update DDM installation
+                ForceDdmInstallation(historyFileBasePath);
 
-            //For installation of other products
-            if (!DdmInstalling)
-            {
-                InstallMultipleProducts(productArray, arguments[1], arguments[4]);
+                //For installation of other products
+                if (!DdmInstalling)
+                {
+                    InstallMultipleProducts(productArray, arguments[1], arguments[4]);
+                }
             }
-
-            SystemEvents.SessionEnding -= SystemEvents_SessionEnding;
+            finally
+            {
+                SystemEvents.SessionEnding -= SystemEvents_SessionEnding;
+            }
         }        
         /// <summary>
         /// Installs the products based on the download history update

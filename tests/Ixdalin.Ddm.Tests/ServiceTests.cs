@@ -74,6 +74,12 @@ namespace Ixdalin.Ddm.Tests
             written = File.ReadAllText(log).Substring(written.Length + (int)logLength);
             Assert.Contains("ESI[tronic]2.0 installed version - 0.0", written);
             Assert.Contains("Network installer file path - " + Path.Combine(this.Folder, Esi, "2.0", "ESItronic_20", @"Software\setup_unc.exe"), written);
+
+            // Without a download history no release is found.
+            File.Delete(Path.Combine(this.Folder, Constants.DownloadHistoryFile));
+            logLength = new FileInfo(log).Length;
+            Deliver(DdmServiceCommand.EsiNetworkinstallation);
+            Assert.Contains("ESI network installation version could not be found", File.ReadAllText(log).Substring((int)logLength));
         }
     }
 }
