@@ -46,7 +46,7 @@ namespace Ixdalin.Ddm.Ui
         /// <summary>
         /// Holds whether the application is closed or not
         /// </summary>
-        public bool CloseAplication { get; set; }
+        public bool CloseApplication { get; set; }
         #endregion
 
         #endregion
@@ -143,23 +143,23 @@ namespace Ixdalin.Ddm.Ui
         /// <summary>
         /// Activate the DDM if any other instance launched in the system
         /// </summary>
-        /// <param name="appliactionArguments">Current Instance command line parameter</param>
-        public void Activate(ReadOnlyCollection<string> appliactionArguments)
+        /// <param name="applicationArguments">Current Instance command line parameter</param>
+        public void Activate(ReadOnlyCollection<string> applicationArguments)
         {
             // Requests that arrive before the main window exists are ignored.
             if (this.MainWindow != null)
             {
-                if (appliactionArguments != null && appliactionArguments.Count > 0)
+                if (applicationArguments != null && applicationArguments.Count > 0)
                 {
-                    CommonMethods.ReadArguments(appliactionArguments.ToArray(), "DDM");
+                    CommonMethods.ReadArguments(applicationArguments.ToArray(), "DDM");
                     // With arguments other than /forceexit the window is not brought forward; only
                     // a launch with no arguments shows it again.
-                    if (appliactionArguments.First().Equals("/forceexit", StringComparison.OrdinalIgnoreCase))
+                    if (applicationArguments.First().Equals("/forceexit", StringComparison.OrdinalIgnoreCase))
                     {
                         LogManager.GetInstance().WriteLog("Force DDM exit", LogLevelStates.Debug);
                         // Marked before Close so closing handlers can tell a real exit from hiding
                         // the window to the tray.
-                        this.CloseAplication = true;
+                        this.CloseApplication = true;
                         this.MainWindow.Close();
                         return;
                     }

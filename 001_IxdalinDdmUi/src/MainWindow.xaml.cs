@@ -338,15 +338,15 @@ namespace Ixdalin.Ddm.Ui
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            string mesasage = Framework.Common.CommonMethods.GetLocalizedText("MessageExitConfirmation", "Are you sure you want to exit?");
+            string message = Framework.Common.CommonMethods.GetLocalizedText("MessageExitConfirmation", "Are you sure you want to exit?");
             string title = Framework.Common.CommonMethods.GetLocalizedText("MessageExitDDM", "Exit DDM");
             var messageBoxResult = System.Windows.MessageBoxResult.Yes;
 
             // If the application has already decided to close, the prompt is skipped and Yes is
             // assumed.
-            if (!((App)Application.Current).CloseAplication)
+            if (!((App)Application.Current).CloseApplication)
             {
-                messageBoxResult = System.Windows.MessageBox.Show(mesasage, title, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                messageBoxResult = System.Windows.MessageBox.Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Question);
             }
 
             if (messageBoxResult == System.Windows.MessageBoxResult.No)

@@ -165,7 +165,7 @@ namespace Ixdalin.Ddm.Ui
             // Resets the header and close setting so the next dialog does not inherit them from
             // this one.
             this.BindingViewModel.Header = null;
-            this.BindingViewModel.DisableColseAction = false;
+            this.BindingViewModel.DisableCloseAction = false;
         }
 
         #endregion

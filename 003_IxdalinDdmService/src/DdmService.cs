@@ -130,7 +130,7 @@ namespace Ixdalin.Ddm.Service
 
         #endregion Service events
 
-        #region Helper wethods
+        #region Helper methods
 
         /// <summary>
         /// Reads installation parameters from the file created at the service start
@@ -438,12 +438,12 @@ namespace Ixdalin.Ddm.Service
         /// Read install parameter from full path
         /// </summary>
         /// <param name="fullPath"></param>
-        /// <param name="installePath"></param>
-        private static string GetInstallParameter(string fullPath, out string installePath)
+        /// <param name="installedPath"></param>
+        private static string GetInstallParameter(string fullPath, out string installedPath)
         {
-            installePath = fullPath.Replace("\"", "");
-            string[] splitString = installePath.Split('/');
-            installePath = splitString[0];
+            installedPath = fullPath.Replace("\"", "");
+            string[] splitString = installedPath.Split('/');
+            installedPath = splitString[0];
             string installParam = "";
             for (int i = 1; i < splitString.Length; i++)
             {
@@ -515,6 +515,6 @@ namespace Ixdalin.Ddm.Service
             }
             LogManager.GetInstance().WriteLog("<< Call ESI network installation setup in logged in user context", LogLevelStates.Trace);
         }
-        #endregion Helper wethods
+        #endregion Helper methods
     }
 }

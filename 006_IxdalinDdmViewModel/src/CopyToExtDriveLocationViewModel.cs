@@ -112,7 +112,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
             }
 
             LogManager.GetInstance().WriteLog(">> Copy to " + target, LogLevelStates.Information);
-            this.DisableColseAction = true;
+            this.DisableCloseAction = true;
             bool copied = false;
             try
             {
@@ -124,7 +124,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
                 LogManager.GetInstance().WriteLog("Copy to external drive failed - " + ex.Message, LogLevelStates.Error);
             }
 
-            this.DisableColseAction = false;
+            this.DisableCloseAction = false;
             LogManager.GetInstance().WriteLog("<< Copy to " + target + " - " + copied, LogLevelStates.Information);
             if (copied)
             {

@@ -43,7 +43,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
         /// <summary>
         /// Turns the close button's action off, while work is running.
         /// </summary>
-        public bool DisableColseAction { get; set; }
+        public bool DisableCloseAction { get; set; }
 
         public string Header
         {
@@ -104,7 +104,7 @@ namespace Ixdalin.Ddm.ViewModel.Ui
 
         protected void Close()
         {
-            if (!this.DisableColseAction)
+            if (!this.DisableCloseAction)
             {
                 this.DelegateCancel?.Invoke();
             }

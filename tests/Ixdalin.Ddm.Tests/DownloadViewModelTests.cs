@@ -271,7 +271,7 @@ namespace Ixdalin.Ddm.Tests
                 var location = new CopyToExtDriveLocationViewModel(this.main) { PackagesForCopy = jobs, ProductName = "P", Token = token, ExternalUsbPath = drive };
                 location.DelegateCallMessageDialog = events.Add;
                 location.NextCommand.Execute(null);
-                Assert.True(SpinWait.SpinUntil(() => !location.DisableColseAction, 10000));
+                Assert.True(SpinWait.SpinUntil(() => !location.DisableCloseAction, 10000));
                 Assert.Empty(events);
                 Assert.False(File.Exists(Path.Combine(drive, "P", "1.0", "setup.exe")));
                 jobs[0].ReleaseTag = "9.9";
