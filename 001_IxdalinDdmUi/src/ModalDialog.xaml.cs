@@ -137,11 +137,11 @@ namespace Ixdalin.Ddm.Ui
                         // null here, and the resulting exception is caught and logged below.
                         if ((objContentPanedataContext as MainWindowViewModel).MainModel != null)
                         {
-                            ((objContentPanedataContext as MainWindowViewModel).MainModel.LoginModel as BaseModel).IsWindowInActive = !isEnable;
-                            ((objContentPanedataContext as MainWindowViewModel).MainModel.LoginModel as BaseModel).FireNotifyChanged();
+                            (objContentPanedataContext as MainWindowViewModel).MainModel.LoginModel.IsWindowInActive = !isEnable;
+                            (objContentPanedataContext as MainWindowViewModel).MainModel.LoginModel.FireNotifyChanged();
 
-                            ((objContentPanedataContext as MainWindowViewModel).MainModel.InternetConnectionModel as BaseModel).IsWindowInActive = !isEnable;
-                            ((objContentPanedataContext as MainWindowViewModel).MainModel.InternetConnectionModel as BaseModel).FireNotifyChanged();
+                            (objContentPanedataContext as MainWindowViewModel).MainModel.InternetConnectionModel.IsWindowInActive = !isEnable;
+                            (objContentPanedataContext as MainWindowViewModel).MainModel.InternetConnectionModel.FireNotifyChanged();
                         }
                     }
                 }

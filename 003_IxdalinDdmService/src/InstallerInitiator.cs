@@ -169,7 +169,7 @@ namespace Ixdalin.Ddm.Service
             // Picks the highest verified DDM release by comparing ReleaseTag as a Version, so
             // "1.10.0" ranks above "1.9.0"; a tag that is not a valid version string throws here.
             var ddmUpdate = ddmCompletedLastRelease.CompletedDownloads
-                .Where(item => item.ProductName == "DDM" && item.ReleaseState >= (int)ReleaseState.VerificationCompleted)
+                .Where(item => item.ProductName == "DDM" && item.ReleaseState >= ReleaseState.VerificationCompleted)
                 .OrderBy(item => new Version(item.ReleaseTag)).LastOrDefault();
 
             if (ddmUpdate != null)
@@ -223,10 +223,10 @@ namespace Ixdalin.Ddm.Service
                 // Every entry still in the Installing state when the session ends is marked
                 // InstallationFailed in both history files, so the next run does not treat it as
                 // in progress.
-                var productsInstalling = installedProducts.Where(item => item.ReleaseState == (int)ReleaseState.Installing);
+                var productsInstalling = installedProducts.Where(item => item.ReleaseState == ReleaseState.Installing);
                 foreach (var item in productsInstalling)
                 {
-                    item.ReleaseState = (int)ReleaseState.InstallationFailed;
+                    item.ReleaseState = ReleaseState.InstallationFailed;
                 }
                 CommonMethods.SaveHistory<ObservableCollection<InstallationDto>>(installationHistoryFile, installedProducts);
             }
@@ -234,9 +234,9 @@ namespace Ixdalin.Ddm.Service
             //Update the downloadhistoryfile
             var downloadsCompleted = CommonMethods.Deserialize<DownloadHistory>(downloadHistoryFilePath);
             // ToList takes a snapshot before the states change.
-            foreach (BitsJobWrapper item in downloadsCompleted.CompletedDownloads.Where(item => item.ReleaseState == (int)ReleaseState.Installing).ToList())
+            foreach (BitsJobWrapper item in downloadsCompleted.CompletedDownloads.Where(item => item.ReleaseState == ReleaseState.Installing).ToList())
             {
-                item.ReleaseState = (int)ReleaseState.InstallationFailed;
+                item.ReleaseState = ReleaseState.InstallationFailed;
             }
             CommonMethods.SaveHistory<DownloadHistory>(downloadHistoryFilePath, downloadsCompleted);
 
