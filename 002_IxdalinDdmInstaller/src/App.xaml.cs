@@ -71,7 +71,7 @@ namespace Ixdalin.Ddm.Installer
                     cultureInfo = new CultureInfo("en");
                 }
                 // Formatting culture is always "en" whatever language was requested; only the
-                // resource files at line 78 use the requested culture.
+                // resource files below use the requested culture.
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("en");
                 CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture;
 

@@ -121,10 +121,9 @@ namespace Ixdalin.Ddm.Ui.View
             {
                 if (this.tokenSource != null)
                 {
-                    // Reading Token throws ObjectDisposedException when the source was already
+                    // Cancel throws ObjectDisposedException when the source was already
                     // disposed, as on a second Unloaded. That path is logged as a warning and
                     // never cancels twice.
-                    _ = this.tokenSource.Token;
                     this.tokenSource.Cancel();
                     this.tokenSource.Dispose();
                 }

@@ -55,9 +55,8 @@ namespace Ixdalin.Ddm.Ui.View
             {
                 if (tokenSource != null)
                 {
-                    // The token is read before Cancel and Dispose; reading Token after Dispose
-                    // throws ObjectDisposedException, which the first catch logs as a warning.
-                    CancellationToken cancelToken = tokenSource.Token;
+                    // Cancel after Dispose throws ObjectDisposedException, which the first catch
+                    // logs as a warning.
                     tokenSource.Cancel();
                     // The BITS controller is closed only while a service polling task exists,
                     // after the token has been cancelled.

@@ -38,9 +38,8 @@ namespace Ixdalin.Ddm.Ui.View
             {
                 if (tokenSource != null)
                 {
-                    // Token is read before Dispose; a second Unloaded throws
-                    // ObjectDisposedException on Cancel and is logged as a warning.
-                    CancellationToken cancelToken = tokenSource.Token;
+                    // A second Unloaded throws ObjectDisposedException on Cancel and is logged
+                    // as a warning.
                     tokenSource.Cancel();
                     tokenSource.Dispose();
                 }

@@ -40,9 +40,8 @@ namespace Ixdalin.Ddm.Ui.View
             {
                 if (this.tokenSource != null)
                 {
-                    // Reading Token throws ObjectDisposedException if the source was already
+                    // Cancel throws ObjectDisposedException if the source was already
                     // disposed, which the first catch logs at trace level only.
-                    var cnnToken = this.tokenSource.Token;
                     this.tokenSource.Cancel();
                     this.tokenSource.Dispose();
                 }
