@@ -28,7 +28,7 @@ namespace Ixdalin.Ddm.Installer
         {
             LogManager.GetInstance().WriteLog(
                 $"InstallUtil - Received Parameters count is: {(e.Args != null ? e.Args.Length : 0)}",
-                LogLevelStates.DEBUG);
+                LogLevelStates.Debug);
 
             // Six arguments are required: history file, comma-separated products, a value passed
             // to every installer, language, an integer key and an installed version.
@@ -37,7 +37,7 @@ namespace Ixdalin.Ddm.Installer
             {
                 LogManager.GetInstance().WriteLog(
                     ">> InstallUtil - Exiting due to mismatch in parameter count",
-                    LogLevelStates.ERROR);
+                    LogLevelStates.Error);
                 Environment.Exit(1);
                 return;
             }
@@ -114,7 +114,7 @@ namespace Ixdalin.Ddm.Installer
                     {
                         LogManager.GetInstance().WriteLog(
                                 $"InstallUtil - Installed DDM version - {CommonMethods.LocalNddmVersion}",
-                                LogLevelStates.INFO);
+                                LogLevelStates.Information);
 
                         ForceDdmInstallation(basePath);
                     }
@@ -128,7 +128,7 @@ namespace Ixdalin.Ddm.Installer
                 downloadHistoryFilePath = e.Args[0];
                 LogManager.GetInstance().WriteLog(
                     $"InstallUtil - File does not exists - {downloadHistoryFilePath}",
-                    LogLevelStates.WARNING);
+                    LogLevelStates.Warning);
                 SystemEvents.SessionEnding -= SystemEvents_SessionEnding;
                 Environment.Exit(0);
             }
@@ -141,7 +141,7 @@ namespace Ixdalin.Ddm.Installer
         {
             LogManager.GetInstance().WriteLog(
                 ">> InstallUtil - Force installation of DDM",
-                LogLevelStates.INFO);
+                LogLevelStates.Information);
 
             var ddmProduct = "DDM";
             var installer = InstallerFactory.CreateInstaller(historyFileBasePath, ddmProduct, string.Empty);
@@ -162,7 +162,7 @@ namespace Ixdalin.Ddm.Installer
 
             LogManager.GetInstance().WriteLog(
                 "<< InstallUtil - Force installation of DDM",
-                LogLevelStates.INFO);
+                LogLevelStates.Information);
         }
 
         /// <summary>
@@ -173,18 +173,18 @@ namespace Ixdalin.Ddm.Installer
         {
             LogManager.GetInstance().WriteLog(
                 ">> InstallUtil - System session ending",
-                LogLevelStates.INFO);
+                LogLevelStates.Information);
             UpdateReleaseStatus();
             LogManager.GetInstance().WriteLog(
                 "<< InstallUtil - System session ending",
-                LogLevelStates.INFO);
+                LogLevelStates.Information);
         }
 
         private void UpdateReleaseStatus()
         {
             LogManager.GetInstance().WriteLog(
                 ">> InstallUtil - UpdateReleaseStatus",
-                LogLevelStates.INFO);
+                LogLevelStates.Information);
                 
             var installationHistory = CommonMethods.Deserialize<ObservableCollection<InstallationDto>>(installationHistoryFile);
             if (installationHistory != null)
@@ -213,7 +213,7 @@ namespace Ixdalin.Ddm.Installer
 
             LogManager.GetInstance().WriteLog(
                 "<< InstallUtil - UpdateReleaseStatus",
-                LogLevelStates.INFO);
+                LogLevelStates.Information);
         }
     }
 }

@@ -130,11 +130,11 @@ namespace Ixdalin.Ddm.Ui.View
             }
             catch (ObjectDisposedException exception)
             {
-                LogManager.GetInstance().WriteLog(string.Format("Download content unload cancellation token : {0}", exception.Message), LogLevelStates.WARN);
+                LogManager.GetInstance().WriteLog(string.Format("Download content unload cancellation token : {0}", exception.Message), LogLevelStates.Warning);
             }
             catch (Exception exception)
             {
-                LogManager.GetInstance().WriteLog(string.Format("Download content unload cancellation token : {0}", exception.Message), LogLevelStates.ERROR);
+                LogManager.GetInstance().WriteLog(string.Format("Download content unload cancellation token : {0}", exception.Message), LogLevelStates.Error);
             }
 
             try
@@ -145,7 +145,7 @@ namespace Ixdalin.Ddm.Ui.View
             }
             catch (Exception exception)
             {
-                LogManager.GetInstance().WriteLog(string.Format("Download content unload : {0}", exception.Message), LogLevelStates.ERROR);
+                LogManager.GetInstance().WriteLog(string.Format("Download content unload : {0}", exception.Message), LogLevelStates.Error);
             }
             finally
             {
@@ -209,7 +209,7 @@ namespace Ixdalin.Ddm.Ui.View
                 }
 
                 var productName = addedItem.ContractedProduct.Name;
-                LogManager.GetInstance().WriteLog(string.Format("Product - {0}, Contract - {1}, IKey - {2}", productName, addedItem.ContractId, addedItem.IKey), LogLevelStates.DEBUG);
+                LogManager.GetInstance().WriteLog(string.Format("Product - {0}, Contract - {1}, IKey - {2}", productName, addedItem.ContractId, addedItem.IKey), LogLevelStates.Debug);
 
                 // This is the newest completed download of this product that depends on nothing
                 // else. It is ordered by ReleaseTag, which is a string compare when the tag is
@@ -354,7 +354,7 @@ namespace Ixdalin.Ddm.Ui.View
 
             // SelectedContract can still be null here when no contract existed. The Unchecked
             // event is also routed here.
-            LogManager.GetInstance().WriteLog(string.Format("All infotype checked? {0}, Product - {1}, Contrat - {2}", productDetail.IsAllInfoType, productDetail.Name, productDetail.SelectedContract?.ContractId), LogLevelStates.DEBUG);
+            LogManager.GetInstance().WriteLog(string.Format("All infotype checked? {0}, Product - {1}, Contrat - {2}", productDetail.IsAllInfoType, productDetail.Name, productDetail.SelectedContract?.ContractId), LogLevelStates.Debug);
         }
 
         /// <summary>

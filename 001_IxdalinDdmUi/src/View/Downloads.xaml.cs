@@ -161,7 +161,7 @@ namespace Ixdalin.Ddm.Ui.View
                 {
                     if (downloadsVm != null)
                     {
-                        LogManager.GetInstance().WriteLog(">> Show install updates dialog", LogLevelStates.Info);
+                        LogManager.GetInstance().WriteLog(">> Show install updates dialog", LogLevelStates.Information);
                         InstallableUpdatesViewModel installableUpdatesViewModel = new InstallableUpdatesViewModel(mainWindowModel);
                         installableUpdatesViewModel.GetProductList();
                         // The "don't show" check box is offered only on the first load, which
@@ -193,7 +193,7 @@ namespace Ixdalin.Ddm.Ui.View
                             }));
                         }
 
-                        LogManager.GetInstance().WriteLog(string.Format("<< Show install updates dialog - {0}", mainWindowModel.InstallDialogVisible), LogLevelStates.Info);
+                        LogManager.GetInstance().WriteLog(string.Format("<< Show install updates dialog - {0}", mainWindowModel.InstallDialogVisible), LogLevelStates.Information);
                     }
                 }
             }

@@ -48,7 +48,7 @@ namespace Ixdalin.Ddm.Ui.View
             }
             catch (ObjectDisposedException ex)
             {
-                LogManager.GetInstance().WriteLog($"Login unload cancellation token : {ex.Message}", LogLevelStates.TraceData);
+                LogManager.GetInstance().WriteLog($"Login unload cancellation token : {ex.Message}", LogLevelStates.Trace);
             }
             catch (Exception exc)
             {

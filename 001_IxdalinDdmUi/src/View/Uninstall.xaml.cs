@@ -22,7 +22,7 @@ namespace Ixdalin.Ddm.Ui.View
         /// </summary>
         public Uninstall()
         {
-            LogManager.GetInstance().WriteLog(">> Uninstall DDM", LogLevelStates.Info);
+            LogManager.GetInstance().WriteLog(">> Uninstall DDM", LogLevelStates.Information);
             this.InitializeComponent();
             CommonMethods.Initialize();
             CommonMethods.Settings.ReadSettings();
@@ -49,7 +49,7 @@ namespace Ixdalin.Ddm.Ui.View
             task.GetAwaiter().OnCompleted(() =>
             {
                 this.Close();
-                LogManager.GetInstance().WriteLog("<< Uninstall DDM", LogLevelStates.Info);
+                LogManager.GetInstance().WriteLog("<< Uninstall DDM", LogLevelStates.Information);
             });
         }
 
@@ -57,7 +57,7 @@ namespace Ixdalin.Ddm.Ui.View
         {
             try
             {
-                LogManager.GetInstance().WriteLog("Initialize BITS jobs", LogLevelStates.Info);
+                LogManager.GetInstance().WriteLog("Initialize BITS jobs", LogLevelStates.Information);
                 this.downloadManager = new SharpBits.Base.BitsManager();
                 this.downloadManager.EnumJobs();
             }
@@ -83,7 +83,7 @@ namespace Ixdalin.Ddm.Ui.View
             {
                 if (this.downloadManager.Jobs.ContainsKey(download.JobId))
                 {
-                    LogManager.GetInstance().WriteLog($"Removed pending download: {download.ProductName}-{download.FileName}-{download.ReleaseTag}", LogLevelStates.Info);
+                    LogManager.GetInstance().WriteLog($"Removed pending download: {download.ProductName}-{download.FileName}-{download.ReleaseTag}", LogLevelStates.Information);
                     try
                     {
                         // Ownership is taken first so jobs created under another account can be

@@ -57,13 +57,13 @@ namespace Ixdalin.Ddm.Installer
         /// <returns>Whether a release was installed</returns>
         public bool Install()
         {
-            LogManager.GetInstance().WriteLog(">> Install " + this.ProductName, LogLevelStates.Info);
+            LogManager.GetInstance().WriteLog(">> Install " + this.ProductName, LogLevelStates.Information);
             var release = this.CompletedDownloads
                 .Where(item => this.ProductName.Equals(item.ProductName, StringComparison.OrdinalIgnoreCase) && item.ReleaseState >= ReleaseState.VerificationCompleted && this.IsInstallable(item))
                 .OrderBy(item => new Version(item.ReleaseTag)).LastOrDefault();
             if (release == null || release.ReleaseState == ReleaseState.Installed || new Version(release.ReleaseTag) <= this.ProductInstalledVersion)
             {
-                LogManager.GetInstance().WriteLog("<< Install " + this.ProductName + " - no release to install", LogLevelStates.Info);
+                LogManager.GetInstance().WriteLog("<< Install " + this.ProductName + " - no release to install", LogLevelStates.Information);
                 return false;
             }
 
@@ -84,7 +84,7 @@ namespace Ixdalin.Ddm.Installer
                 if (ServiceLauncher.LaunchApplication(string.Format("\"{0}\" /LANG={1}", setup, CommonMethods.Settings.Language), this.ProcessName, ref processInformation))
                 {
                     int exitCode = ServiceLauncher.WaitForExit(processInformation);
-                    LogManager.GetInstance().WriteLog(string.Format("{0} ended with {1}", setup, exitCode), LogLevelStates.Info);
+                    LogManager.GetInstance().WriteLog(string.Format("{0} ended with {1}", setup, exitCode), LogLevelStates.Information);
                     installed = exitCode == 0;
                 }
             }
@@ -94,7 +94,7 @@ namespace Ixdalin.Ddm.Installer
             }
 
             stateWriter.SetState(release, installed ? ReleaseState.Installed : ReleaseState.InstallationFailed);
-            LogManager.GetInstance().WriteLog(string.Format("<< Install {0} {1} - installed? {2}", this.ProductName, release.ReleaseTag, installed), LogLevelStates.Info);
+            LogManager.GetInstance().WriteLog(string.Format("<< Install {0} {1} - installed? {2}", this.ProductName, release.ReleaseTag, installed), LogLevelStates.Information);
             return installed;
         }
 

@@ -28,7 +28,7 @@ namespace Ixdalin.Ddm.Framework.Creator
         public static void WriteInstallerParameters(IEnumerable<string> products, string ikey, string language, int smartIkey, Version esiInstalledVersion)
         {
             string line = string.Join(";", string.Join(",", products), ikey, language, smartIkey, esiInstalledVersion ?? new Version(0, 0));
-            LogManager.GetInstance().WriteLog(string.Format("Writing {0} - {1}", FilePath, line), LogLevelStates.Info);
+            LogManager.GetInstance().WriteLog(string.Format("Writing {0} - {1}", FilePath, line), LogLevelStates.Information);
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllText(FilePath, line);
         }

@@ -33,7 +33,7 @@ namespace Ixdalin.Ddm.Installer.State
         /// <param name="state">One of the ReleaseState numbers</param>
         public void SetState(JobWrapper release, int state)
         {
-            LogManager.GetInstance().WriteLog(string.Format("{0} {1} - release state {2}", release.ProductName, release.ReleaseTag, state), LogLevelStates.Info);
+            LogManager.GetInstance().WriteLog(string.Format("{0} {1} - release state {2}", release.ProductName, release.ReleaseTag, state), LogLevelStates.Information);
             release.ReleaseState = state;
 
             var downloadHistory = CommonMethods.Deserialize<DownloadHistory>(this.downloadHistoryFile);
