@@ -1,7 +1,6 @@
 using Ixdalin.Ddm.Dto;
 using Ixdalin.Ddm.Framework;
 using Ixdalin.Ddm.Framework.Common;
-using Ixdalin.Ddm.Installer.Common;
 using Ixdalin.Ddm.Logger;
 using System;
 using System.IO;
@@ -148,7 +147,7 @@ namespace Ixdalin.Ddm.Installer
             // Versions are compared as Version objects, so "10.0" sorts above "9.0"; a ReleaseTag
             // that is not a valid version throws here.
             BitsJobWrapper latestddmPackage = installer.CompletedDownloads.Where(item => item.ProductName == "DDM" &&
-                                                                             item.ReleaseState >= JobState.VALIDATED.ToInt()).OrderBy(item => new Version(item.ReleaseTag)).LastOrDefault();
+                                                                             item.ReleaseState >= ReleaseState.VerificationCompleted).OrderBy(item => new Version(item.ReleaseTag)).LastOrDefault();
 
             // Installs only when the newest validated package is strictly newer than the local
             // version; equal versions are skipped.
@@ -189,11 +188,11 @@ namespace Ixdalin.Ddm.Installer
             var installationHistory = CommonMethods.Deserialize<ObservableCollection<InstallationDto>>(installationHistoryFile);
             if (installationHistory != null)
             {
-                // Only entries still in INSTALLING are changed; completed or failed entries keep
+                // Only entries still Installing are changed; completed or failed entries keep
                 // their state.
-                foreach (var releaseState in installationHistory.Where(item => item.ReleaseState == (ushort)InstallState.INSTALLING))
+                foreach (var releaseState in installationHistory.Where(item => item.ReleaseState == ReleaseState.Installing))
                 {
-                    releaseState.ReleaseState = (ushort)InstallState.INSTALLATION_ABORTED;
+                    releaseState.ReleaseState = ReleaseState.InstallationFailed;
                 }
                 // Saved only when the file could be read; a null result leaves the file untouched.
                 CommonMethods.SaveHistory(installationHistoryFile, installationHistory);
@@ -204,9 +203,9 @@ namespace Ixdalin.Ddm.Installer
             {
                 // ToList takes a snapshot before states are changed.
                 foreach (var downloadState in downloadHistory.CompletedDownloads.Where(item =>
-                    item.ReleaseState == (ushort)InstallState.INSTALLING).ToList())
+                    item.ReleaseState == ReleaseState.Installing).ToList())
                 {
-                    downloadState.ReleaseState = (ushort)InstallState.INSTALLATION_ABORTED;
+                    downloadState.ReleaseState = ReleaseState.InstallationFailed;
                 }
                 CommonMethods.SaveHistory(downloadHistoryFilePath, downloadHistory);
             }

@@ -195,7 +195,7 @@ namespace Ixdalin.Ddm.Tests
         [Fact]
         public void InstallableUpdatesInstallNowWritesTheParameterFileAndLaterOnlyCloses()
         {
-            this.History(Release("P", "1.0", ReleaseState.VerificationCompleted), Release("P", "1.10", ReleaseState.Ready), Release("P", "1.9", ReleaseState.Ready), Release("Q", "3.0", ReleaseState.InstallationFailed), Release("R", "1.0", ReleaseState.Installed), Release("S", "1.0", ReleaseState.ChecksumFailed), Release("T", "1.0", (int)Installer.Common.InstallState.INSTALLATION_ABORTED));
+            this.History(Release("P", "1.0", ReleaseState.VerificationCompleted), Release("P", "1.10", ReleaseState.Ready), Release("P", "1.9", ReleaseState.Ready), Release("Q", "3.0", ReleaseState.InstallationFailed), Release("R", "1.0", ReleaseState.Installed), Release("S", "1.0", ReleaseState.ChecksumFailed), Release("T", "1.0", ReleaseState.InstallationFailed));
             CommonMethods.ContractIkey = "IKEY";
             var viewModel = this.Dialog(new InstallableUpdatesViewModel(this.main));
             viewModel.GetProductList();

@@ -5,14 +5,6 @@ using System.Xml.Serialization;
 namespace Ixdalin.Ddm.Framework.DownloadWrapper
 {
     /// <summary>
-    /// The state of a download job; the numbers are those of ReleaseState.
-    /// </summary>
-    public enum JobState
-    {
-        VALIDATED = ReleaseState.VerificationCompleted
-    }
-
-    /// <summary>
     /// A release of a product, as the download history records it.
     /// </summary>
     public class JobWrapper
