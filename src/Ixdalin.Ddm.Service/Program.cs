@@ -6,7 +6,7 @@ namespace Ixdalin.Ddm.Service
 	static class Program
 	{
 		/// <summary>
-		/// Главная точка входа для приложения.
+		/// The main entry point for the application.
 		/// </summary>
 		static void Main()
         {
