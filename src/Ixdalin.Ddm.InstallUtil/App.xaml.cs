@@ -11,7 +11,6 @@ using System.Threading;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
 using Ixdalin.Ddm.Dto.BITSWrapper;
-using Ixdalin.Ddm.Framework.DownloadWrapper;
 using Constants = Ixdalin.Ddm.Framework.Constants;
 
 namespace Ixdalin.Ddm.Installer

@@ -4,7 +4,6 @@ namespace Ixdalin.Ddm.Ui
     using System.Diagnostics.CodeAnalysis;
     using System.Windows;
     using System.Windows.Controls;
-    using Ixdalin.Ddm.Framework;
     using Ixdalin.Ddm.Logger;
     using Ixdalin.Ddm.ViewModel.Ui;
 
